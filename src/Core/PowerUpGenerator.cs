@@ -73,7 +73,7 @@ namespace MimesisPowerUps.Core {
         public PowerUpOffer Generate(StatBlock stats, bool shame, int grantedLevel) {if(!IsLegendaryMilestone(grantedLevel))return GenerateWithRarity(stats,shame,null);return GenerateWithRarity(stats,shame,DrawMilestoneRarity());}
         PowerUpOffer GenerateWithRarity(StatBlock stats, bool shame, Rarity? forcedRarity) {
             // Shame offers require a configured policy.
-            if (stats == null) throw new ArgumentNullException("stats"); if (shame && options.ShamePolicy == ShamePolicy.Disabled) throw new InvalidOperationException("The shame policy has not been configured.");
+            if (stats == null) throw new ArgumentNullException("stats"); if (shame && options.ShamePolicy == ShamePolicy.Unresolved) throw new InvalidOperationException("The shame policy has not been configured.");
             Rarity rarity = forcedRarity.HasValue ? forcedRarity.Value : (Rarity)DrawWeighted(PowerUpCatalog.RarityWeights);
             // Mythic cards carry no penalty tier.
             MalusTier malus = rarity == Rarity.Mythic ? MalusTier.None : (MalusTier)DrawWeighted(PowerUpCatalog.MalusWeights[(int)rarity]);
@@ -87,7 +87,7 @@ namespace MimesisPowerUps.Core {
             double bonus = PowerUpCatalog.Bonuses[bonusTier][(int)bonusStat];
             // Mythic cards keep this placeholder stat with a zero amount. It always differs from
             // the bonus stat.
-            Stat malusStat = bonusStat == Stat.Defense ? Stat.MovementSpeed : Stat.Defense;
+            Stat malusStat = bonusStat == Stat.Health ? Stat.Speed : Stat.Health;
             double malusAmount = 0;
             // The bonus stat is excluded so one card never raises and lowers the same stat.
             if (rarity != Rarity.Mythic) { malusStat = PickStat(PowerUpCatalog.Maluses[(int)malus], stats, false, bonusStat); malusAmount = PowerUpCatalog.Maluses[(int)malus][(int)malusStat]; }

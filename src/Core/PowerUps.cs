@@ -8,7 +8,7 @@ namespace MimesisPowerUps.Core
         private static readonly string[] RarityLabels; private static readonly string[] MalusLabels;
         static PowerUpCatalog() {
             RarityLabels = new[] { "Commune", "Peu Commune", "Rare", "Epic", "Légendaire", "Mythique" };
-            MalusLabels = new[] { "Malus Faible", "Malus Moyen", "Malus élevé", "Malus Très élevé", "Malus Extrême" };
+            MalusLabels = new[] { "Malus Faible", "Malus Moyen", "Malus élevé", "Malus Très élevé", "Malus Extrême", "Aucun malus" };
         }
         /// <summary>
         /// Casts the enum to an index; a value outside the label table throws.

@@ -178,13 +178,13 @@ namespace MimesisPowerUps.Core {
             return special ? 30 : checked(4 * skulls + coins + 1);
         }
 
-        public List<XpGrant> CompleteExpedition(string expeditionId, IEnumerable<string> livingPlayerIds) {
+        public List<XpGrant> CompleteExpedition(string expeditionId, IEnumerable<string> livingPlayerIds, bool succeeded = true) {
             List<XpGrant> grants = new List<XpGrant>();
             if (activeExpedition == null || activeExpedition.Id != expeditionId || completedExpeditions.Contains(expeditionId)) return grants;
             HashSet<string> living = new HashSet<string>(StringComparer.Ordinal);
             // Ids are deduplicated, so a player listed twice gets survival XP once. Null and empty
-            // ids are skipped.
-            if (livingPlayerIds != null) foreach (string id in livingPlayerIds) if (!string.IsNullOrEmpty(id)) living.Add(id);
+            // ids are skipped, and a failed expedition gives no survival XP.
+            if (succeeded && livingPlayerIds != null) foreach (string id in livingPlayerIds) if (!string.IsNullOrEmpty(id)) living.Add(id);
             int survivalXp = SurvivalXp(activeExpedition.Skulls, activeExpedition.Coins, activeExpedition.IsSpecial);
             // Survival XP is added while the expedition is still active, so the level-ups it
             // triggers get this expedition's id and are marked ready by the loop below.

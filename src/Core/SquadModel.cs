@@ -1,8 +1,8 @@
 namespace MimesisPowerUps.Core {
     public enum Stat { Health, Strength, Stamina, RadiationCapacity, Speed, ItemCapacity }
     public enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic }
-    public enum MalusTier { Common, Uncommon, Bahaha, Shame, PickMeUp }
-    public enum ShamePolicy { Unresolved, LowerBonusHigherMalus, SwapPercentageValues, HalfBonusDoubleMalus }
+    public enum MalusTier { Common, Uncommon, Bahaha, Shame, PickMeUp, None }
+    public enum ShamePolicy { Unresolved, LowerBonusHigherMalus, SwapPercentageValues, HalfBonusDoubleMalus, DeferUntilReconnect }
     public enum RewardSource { Combat, Survival, Potion, ItemReturn }
 
     public interface IRandomSource {
