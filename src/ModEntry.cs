@@ -4,6 +4,9 @@ using MelonLoader;
 using MelonLoader.Utils;
 using MimesisPowerUps.Integration;
 
+[assembly: MelonInfo(typeof(MimesisPowerUps.ModEntry), "Mimesis Power-Ups", "0.8.2", "Jallatec")]
+[assembly: MelonGame(null, "Mimesis")]
+
 namespace MimesisPowerUps
 {
     public sealed class ModEntry : MelonMod

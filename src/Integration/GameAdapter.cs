@@ -707,6 +707,7 @@ namespace MimesisPowerUps.Integration
                 var key = RoomKey(room);
                 // Each room key begins at most once.
                 lock (begunRooms) if (!begunRooms.Add(key)) return;
+                returnedItems = new ItemReturnLedger();
                 var info = Read(room, "_dungeonMasterInfo");
                 int level = Convert.ToInt32(Read(info, "HazardLevel"), CultureInfo.InvariantCulture);
                 int numeric = Convert.ToInt32(Read(info, "RewardLevel"), CultureInfo.InvariantCulture);
@@ -728,9 +729,24 @@ namespace MimesisPowerUps.Integration
                 lock (begunRooms) { if (!endedRooms.Add(key)) return; }
                 // Survivors are distinct live, non-wasted player ids.
                 var survivors = room.GetAlivePlayers().Where(p => !p.Wasted && p.SteamID != 0).Select(Id).Distinct().ToArray();
-                sink.OnExpeditionEnd(key, survivors);
+                sink.OnExpeditionEnd(key, survivors, next == DungeonState.CompleteClear);
             }
         }
+        /// <summary>
+        /// A living player's item released on the train's starting volume counts once per
+        /// expedition toward the player's item-return XP.
+        /// </summary>
+        internal void ItemReturned(VCreature creature, ItemElement item)
+        {
+            lock (runGate)
+            {
+                var player = creature as VPlayer;
+                if (player == null || player.SteamID == 0 || !(player.VRoom is DungeonRoom) || !OwnsRoom(player.VRoom)
+                    || !returnedItems.TryReward(item.ItemID)) return;
+                sink.OnItemReturned(RoomKey(player.VRoom), Id(player));
+            }
+        }
+        private ItemReturnLedger returnedItems = new ItemReturnLedger();
         private readonly object runGate = new object();
         private readonly HashSet<IVroom> retiredRunRooms = new HashSet<IVroom>();
         private readonly HashSet<string> begunRooms = new HashSet<string>();
@@ -832,6 +848,15 @@ namespace MimesisPowerUps.Integration
             if (slots != null && slots.Contains(slot) && slots[slot] != null) return 0;
             if (normal <= Stats(Id(player)).ItemCapacity) return 0;
             return 3;
+        }
+        /// <summary>
+        /// Same numbering as AdjustSlotKind: slots 5 and 6 are never blocked, generic slots past
+        /// the player's ItemCapacity are.
+        /// </summary>
+        internal bool IsInventorySlotBlocked(InventoryController inventory, int slot)
+        {
+            var player = Read(inventory, "_self") as VPlayer; if (player == null || slot <= 0 || slot == 5 || slot == 6) return false;
+            return (slot <= 4 ? slot : slot - 2) > Stats(Id(player)).ItemCapacity;
         }
         internal int NativeGenericSlotCount(InventoryController inventory)
         {

@@ -29,8 +29,6 @@ namespace MimesisPowerUps.Integration
             catch (Exception error) { MelonLogger.Error("Power-Ups : perspective audio du monstre indisponible : " + error.Message); }
             try { MonsterSoundCleanup.Install(harmony, message => MelonLogger.Warning(message)); }
             catch (Exception error) { MelonLogger.Error("Power-Ups : nettoyage audio du monstre indisponible : " + error.Message); }
-            try { ShopDiscount.Install(harmony); } catch (Exception error) { MelonLogger.Error("Power-Ups : réduction de la boutique indisponible : " + error.Message); }
-            try { ShopBalance.Install(harmony); } catch (Exception error) { MelonLogger.Error("Power-Ups : conservation du solde de la boutique indisponible : " + error.Message); }
             Patch(harmony, typeof(StatManager), "LoadAllStat", "StatsLoading", "StatsLoaded");
             Patch(harmony, typeof(CommonStats), "GetStatValue", null, "ReadStat");
             Patch(harmony, typeof(StatManager), "CalcImmutableStats", null, null, "WeightSpeedTranspiler");

@@ -18,6 +18,7 @@ namespace MimesisPowerUps.Integration
     {
         private static MonsterControlClient activeView;
         internal static event Action<GameMainBase> AudioPerspectiveChanged;
+        internal static event Action<ProtoActor> AudioControlStarted, AudioControlEnded;
         private readonly Func<MonsterControlSnapshot> readSnapshot;
         private readonly Action<MonsterControlInput> submit;
         private readonly Action stop;
@@ -210,7 +211,8 @@ namespace MimesisPowerUps.Integration
                     serverPosition = new Vector3(state.PositionX, state.PositionY, state.PositionZ);
                 if (actor != candidate)
                 {
-                    RestoreMonsterVisuals(); actor = candidate; yaw = candidate.transform.eulerAngles.y;
+                    RestoreMonsterVisuals(); if (actor != null) AudioControlEnded?.Invoke(actor);
+                    actor = candidate; AudioControlStarted?.Invoke(candidate); yaw = candidate.transform.eulerAngles.y;
                     pitch = firstPerson ? 0f : 18f; positionReady = false; MeasureActor(candidate);
                 }
                 if (firstPerson) HideMonsterVisuals();
@@ -1002,6 +1004,7 @@ namespace MimesisPowerUps.Integration
             humanRenderers.Clear();
             if (restoreAmbientAudio)
                 ReleaseSafely(delegate { NotifyAudioPerspectiveChanged(scene); });
+            if (actor != null) ReleaseSafely(delegate { AudioControlEnded?.Invoke(actor); });
             camera = null; nativeListener = null; listenerParent = null; listenerReparented = false;
             source = null; actor = null; scene = null; cameraBrain = null; nativeCuller = null;
             cullerTargetField = null; previousCullerTarget = null; presentationApplied = false;

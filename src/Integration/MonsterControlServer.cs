@@ -1050,7 +1050,7 @@ namespace MimesisPowerUps.Integration
         /// Searches every room. Two different players matching the id give null, so an ambiguous id
         /// never resolves.
         /// </summary>
-        static VPlayer FindHost(VWorld world, string id, bool requireHost)
+        internal static VPlayer FindHost(VWorld world, string id, bool requireHost)
         {
             VPlayer found = null; bool duplicate = false;
             var rooms = GameAdapter.Read(world.VRoomManager, "_vrooms") as IDictionary;

@@ -1417,7 +1417,7 @@ namespace MimesisPowerUps.Integration {
         UI.SurvivalView BuildSurvivalView(string id) {
             UI.SurvivalView view = new UI.SurvivalView { IsHost = game.IsHost && id == game.LocalPlayerId, LocalPlayerId = id, CanConfigure = CanSetupSurvival(false) || CanSetupSurvival(true), MapId = survivalDraftMap, RandomRoles = survivalRandomRoles, Notice = survivalNotice, ConfigurationRevision = survivalWireRevision, RoundId = survival.Token, TestMode = survivalDraftTest };
             if (!survival.Active) {
-                view.Stage = survivalConfirming ? UI.SurvivalStage.Confirming : UI.SurvivalStage.Setup; view.ConfirmationToken = survivalConfirmation;
+                view.Stage = survivalConfirming ? UI.SurvivalStage.Confirming : UI.SurvivalStage.Configuring; view.ConfirmationToken = survivalConfirmation;
                 view.RequiredHunters = survivalDraftTest ? 0
                     : roster.Count >= 2 && roster.Count <= 18 ? SurvivalEngine.HunterCount(roster.Count) : 0;
                 foreach (GamePlayerInfo info in roster) { SurvivalMember matching = null; foreach (SurvivalMember candidate in survivalDraftTeams) if (candidate.Id == info.Id) matching = candidate; bool hunter = matching != null ? matching.IsHunter : survivalDraftHunters.Contains(info.Id); view.Players.Add(new UI.SurvivalPlayerView { Id = info.Id, Name = info.Name, Alive = info.Alive, IsHunter = hunter, HasShotgun = hunter }); }
@@ -1429,7 +1429,7 @@ namespace MimesisPowerUps.Integration {
             view.TestMode = survival.TestMode;
             view.CanReturn = view.IsHost;
             view.MapId = MapKey(survival.DungeonId, survival.MapId);
-            view.Stage = survival.Phase == SurvivalPhase.Loading || survival.Phase == SurvivalPhase.Returning ? UI.SurvivalStage.Loading : survival.Phase == SurvivalPhase.PreparingHunters ? UI.SurvivalStage.PreparingHunters : survival.Phase == SurvivalPhase.Playing ? UI.SurvivalStage.Playing : UI.SurvivalStage.Results;
+            view.Stage = survival.Phase == SurvivalPhase.Loading || survival.Phase == SurvivalPhase.Returning ? UI.SurvivalStage.Loading : survival.Phase == SurvivalPhase.PreparingHunters ? UI.SurvivalStage.PreparingHunters : survival.Phase == SurvivalPhase.Playing ? UI.SurvivalStage.Playing : UI.SurvivalStage.Finished;
             view.Notice = survival.Status; view.ResultText = survival.Status; view.SecondsRemaining = survival.SecondsRemaining(MatchTime());
             if (view.Stage == UI.SurvivalStage.Loading || view.Stage == UI.SurvivalStage.PreparingHunters) {
                 SurvivalNativeSnapshot worldSnapshot = survivalWorld.Snapshot;

@@ -1351,6 +1351,8 @@ namespace MimesisPowerUps.Integration
         { DataManager data=Hub.s==null?null:GameAdapter.Read(Hub.s,"dataman") as DataManager; return data==null?null:data.ExcelDataManager; }
         private static string Id(VPlayer player)
         { return player.SteamID.ToString(CultureInfo.InvariantCulture); }
+        private static PosWithRot ToPos(Vector3 value)
+        { return new PosWithRot { pos=value, rot=Vector3.zero }; }
         /// <summary>
         /// Values at or above 1e7 in magnitude are rejected along with NaN and infinity.
         /// </summary>
