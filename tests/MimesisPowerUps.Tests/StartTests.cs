@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Linq;
+using MimesisRunner;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+// The mod, the stand-in game and Harmony's patches are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MimesisPowerUps.Tests {
+    /// <summary>
+    /// The mod started as the runner starts it, in a fresh data folder; Dispose shuts it down.
+    /// </summary>
+    public sealed class Started : IDisposable {
+        public readonly Host Host;
+        public readonly string Data;
+
+        public Started() {
+            Data = Path.Combine(Path.GetTempPath(), "mimesis-tests-" + Guid.NewGuid().ToString("N"));
+            SteamStandIn.Reset();
+            Host = Host.Start(Data);
+        }
+
+        public bool Shows(string text) { return Host.Drawn().Any(entry => entry.Text == text); }
+
+        public void Dispose() {
+            Host.Quit();
+            SteamStandIn.Reset();
+            try { Directory.Delete(Data, true); } catch (IOException) { }
+        }
+    }
+
+    public class StartTests {
+        [Fact]
+        public void TheModStartsDrawsItsHudOpensTheTeamWindowAndShutsDown() {
+            using (var started = new Started()) {
+                Assert.Contains(started.Host.Logger.Lines, line => line.StartsWith("Mimesis Power-Ups 0.8.2", StringComparison.Ordinal));
+                Assert.Contains(MelonLoader.MelonLogger.Lines, line => line.Contains("points d'intégration du jeu chargés"));
+                started.Host.Step();
+                Assert.True(started.Shows("0/10 XP"));
+                Assert.False(started.Shows("ÉQUIPE"));
+                started.Host.Press(KeyCode.Tab);
+                Assert.True(started.Shows("ÉQUIPE"));
+                Assert.True(File.Exists(Path.Combine(started.Data, "MimesisPowerUps", "settings.json")));
+            }
+        }
+    }
+}
