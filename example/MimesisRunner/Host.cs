@@ -6,6 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Bifrost.ConstEnum;
+using Bifrost.Cooked;
 using MelonLoader;
 using MelonLoader.Utils;
 using Mimic.Actors;
@@ -35,6 +37,18 @@ namespace MimesisRunner
             return host;
         }
 
+        /// <summary>
+        /// Starts the mod on a machine that joined another player's game: no server world here,
+        /// only the train scene with the local avatar and the host's avatar (its IsHost set).
+        /// </summary>
+        public static Host StartClient(string userData, ulong hostSteamId)
+        {
+            var host = new Host();
+            host.Load(typeof(MimesisPowerUps.ModEntry).Assembly, userData);
+            host.JoinGame(hostSteamId);
+            return host;
+        }
+
         private void Load(Assembly assembly, string userData)
         {
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>();
@@ -53,6 +67,7 @@ namespace MimesisRunner
             // Server side: the world of save slot 1, its train and the local player in it.
             Hub.s = new Hub();
             Hub.s.uiman = new GameObject("UIManager").AddComponent<UIManager>();
+            AddSampleRows(Hub.s);
             World = new VWorld(1);
             Hub.s.vworld = World;
             World.Initialize();
@@ -65,10 +80,91 @@ namespace MimesisRunner
             Scene.StartSceneLoading();
             Avatar = new GameObject("Avatar").AddComponent<ProtoActor>();
             Avatar.steamID = LocalSteamId;
+            Avatar.nickName = Player.ActorName;
             Avatar.IsAvatar = true;
+            Avatar.ActorType = ReluProtocol.Enum.ActorType.Player;
+            Avatar.netSyncActorData = new NetSyncActorData { stamina = Player.StatControlUnit.GetCurrentStamina(), maxStamina = Player.StatControlUnit.GetSpecificStatValue(ReluProtocol.Enum.StatType.MaxStamina) };
             Scene.AddActor(Player.ObjectID, Avatar, true);
+            AddHud(Scene, Avatar);
             Scene.EndSceneLoading();
             Train.MarkLevelLoaded(LocalSteamId);
+            Scene.SetEnteringCompleteAll(true);
+        }
+
+        /// <summary>
+        /// The scene's HUD: an overlay canvas the size of the screen, the in-game panel with its stamina gauge, and the
+        /// inventory bar in the bottom-left corner, one 64-pixel slot per slot the avatar shows.
+        /// </summary>
+        private static void AddHud(GameMainBase scene, ProtoActor avatar)
+        {
+            var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+            var screen = canvas.gameObject.AddComponent<RectTransform>();
+            screen.sizeDelta = new Vector2(Screen.width, Screen.height);
+            screen.localPosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            scene.ingameui = new GameObject("UIPrefab_InGame").AddComponent<UIPrefab_InGame>();
+            scene.ingameui.gameObject.AddComponent<RectTransform>().SetParent(screen, false);
+            scene.ingameui.UE_StaminaGauge = new GameObject("StaminaGauge").AddComponent<RectTransform>();
+            scene.ingameui.UE_StaminaGauge.SetParent(scene.ingameui.transform, false);
+            scene.inventoryui = new GameObject("UIPrefab_Inventory").AddComponent<UIPrefab_Inventory>();
+            var bar = scene.inventoryui.gameObject.AddComponent<RectTransform>();
+            bar.SetParent(screen, false);
+            bar.anchorMin = bar.anchorMax = bar.pivot = Vector2.zero;
+            var count = avatar.GetVisibleSlots().Count;
+            bar.sizeDelta = new Vector2(count * 72f, 72f);
+            bar.anchoredPosition = new Vector2(40f, 40f);
+            for (var i = 0; i < count; i++)
+            {
+                var slot = new GameObject("Slot" + i).AddComponent<RectTransform>();
+                slot.SetParent(bar, false);
+                slot.anchorMin = slot.anchorMax = slot.pivot = Vector2.zero;
+                slot.sizeDelta = new Vector2(64f, 64f);
+                slot.anchoredPosition = new Vector2(4f + i * 72f, 4f);
+                var frame = new GameObject("Frame").AddComponent<RectTransform>();
+                frame.SetParent(slot, false);
+                frame.sizeDelta = new Vector2(64f, 64f);
+                frame.anchoredPosition = Vector2.zero;
+                scene.inventoryui.AddSlot(slot.gameObject, frame);
+            }
+        }
+
+        /// <summary>A few rows of the game's data tables: three items, two monsters with their skills, and one monster's model.</summary>
+        private static void AddSampleRows(Hub hub)
+        {
+            var data = hub.dataman.ExcelDataManager;
+            data.ItemInfoDict[5120] = new ItemEquipmentInfo { MasterID = 5120, Name = "FlashLight_Big", MaxDurability = 100, MaxGauge = 100 };
+            data.ItemInfoDict[5121] = new ItemConsumableInfo { MasterID = 5121, Name = "MedKit" };
+            data.ItemInfoDict[5122] = new ItemInfo { MasterID = 5122, Name = "Gold_Bar", Weight = 5 };
+            data.SkillInfoDict[3001] = new SkillInfo { SkillAnimationState = "BruteBunny.Attack", MaxRange = 3f, TargetingType = SkillTargetingType.NonTargeting };
+            data.SkillInfoDict[3002] = new SkillInfo { SkillAnimationState = "BruteBunny.AttackEnd" };
+            data.SkillInfoDict[3003] = new SkillInfo { SkillAnimationState = "QuakkaGlider.Glide" };
+            var bunny = new MonsterInfo { MasterID = 20000004, Name = "BruteBunny", PuppetName = "BruteBunny", SkillList = { 3001, 3002 } };
+            var glider = new MonsterInfo { MasterID = 20000007, Name = "QuakkaGlider", PuppetName = "QuakkaGlider", SkillList = { 3003 } };
+            foreach (var monster in new[] { bunny, glider }) { data.MonsterInfoDict[monster.MasterID] = monster; data.CreatureAIInfoDict[monster.MasterID] = monster; }
+            var model = new GameObject("BruteBunny");
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1.8f, 0.5f) } };
+            model.AddComponent<MeshRenderer>();
+            model.SetActive(false);
+            hub.tableman.monsterPuppet.Add("BruteBunny", model);
+        }
+
+        private void JoinGame(ulong hostSteamId)
+        {
+            Hub.s = new Hub();
+            Hub.s.uiman = new GameObject("UIManager").AddComponent<UIManager>();
+            Scene = new GameObject("InTramWaitingScene").AddComponent<InTramWaitingScene>();
+            Hub.Main = Scene;
+            Scene.StartSceneLoading();
+            Avatar = new GameObject("Avatar").AddComponent<ProtoActor>();
+            Avatar.steamID = LocalSteamId;
+            Avatar.IsAvatar = true;
+            Avatar.ActorType = ReluProtocol.Enum.ActorType.Player;
+            Scene.AddActor(1, Avatar, true);
+            var hostAvatar = new GameObject("HostAvatar").AddComponent<ProtoActor>();
+            hostAvatar.steamID = hostSteamId;
+            hostAvatar.nickName = "Hôte";
+            hostAvatar.IsHost = true;
+            Scene.AddActor(2, hostAvatar);
+            Scene.EndSceneLoading();
             Scene.SetEnteringCompleteAll(true);
         }
 
@@ -78,7 +174,7 @@ namespace MimesisRunner
             for (var i = 0; i < frames; i++)
             {
                 Mod.OnUpdate();
-                World.VRoomManager.RunPending((int)(Time.unscaledDeltaTime * 1000f));
+                if (World != null) World.VRoomManager.RunPending((int)(Time.unscaledDeltaTime * 1000f));
                 Mod.OnLateUpdate();
                 StandIn.RunGui(Mod.OnGUI);
                 StandIn.StepFrame();

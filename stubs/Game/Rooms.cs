@@ -366,7 +366,10 @@ public class DungeonRoom : IVroom
         foreach (DictionaryEntry entry in _spawnedActorDatas)
         {
             var data = entry.Value as SpawnedActorData;
-            if (data != null && data.CanSpawn()) SpawnMonster(data.MasterID, data.Pos, ReasonOfSpawn.StageSpawn);
+            if (data == null || !data.CanSpawn()) continue;
+            // A random item box marker drops its item; the other markers spawn their monster.
+            if (data.MarkerType == MapMarkerType.RandomItemBox) SpawnLootingObject(GetNewItemElement(data.MasterID, false, 1), data.Pos, data.IsIndoor, ReasonOfSpawn.StageSpawn, 0, 0, 0L, false, false);
+            else SpawnMonster(data.MasterID, data.Pos, ReasonOfSpawn.StageSpawn);
         }
         SpawnPasses++;
     }

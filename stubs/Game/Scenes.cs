@@ -201,12 +201,14 @@ public class ScrapMotionScrap : MonoBehaviour
     private ProtoActor owner;
     public bool Playing { get; private set; }
     public bool Looping { get; private set; }
+    /// <summary>The MasterAudio sound group the motion plays, following this object.</summary>
+    public string sfxGroup = "";
 
     public void Setup(InventoryItem value, ProtoActor holder) { item = value; owner = holder; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StartScrapMotion(int motionIndex, bool isLoop) { Playing = true; Looping = isLoop; }
+    public void StartScrapMotion(int motionIndex, bool isLoop) { Playing = true; Looping = isLoop; DarkTonic.MasterAudio.MasterAudio.PlaySound3DFollowTransform(sfxGroup, transform); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StopLoopingSfx() { Playing = false; Looping = false; }
+    public void StopLoopingSfx() { Playing = false; Looping = false; DarkTonic.MasterAudio.MasterAudio.StopSoundGroupOfTransform(transform, sfxGroup); }
 }

@@ -19,8 +19,21 @@ namespace MimesisPowerUps.Tests {
 
         public Started() {
             Data = Path.Combine(Path.GetTempPath(), "mimesis-tests-" + Guid.NewGuid().ToString("N"));
+            FreshProcess();
             SteamStandIn.Reset();
             Host = Host.Start(Data);
+        }
+
+        /// <summary>
+        /// Each test starts the mod anew in this one process, and the runner's Quit removed the
+        /// previous mod's patches: the mod's once-per-process installs are reset, as in a fresh
+        /// game process.
+        /// </summary>
+        public static void FreshProcess() {
+            foreach (var type in typeof(ModEntry).Assembly.GetTypes())
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+                    if ((field.Name == "installed" || field.Name == "hooksInstalled") && !field.IsLiteral && !field.IsInitOnly)
+                        field.SetValue(null, field.FieldType == typeof(bool) ? (object)false : 0);
         }
 
         public bool Shows(string text) { return Host.Drawn().Any(entry => entry.Text == text); }
