@@ -78,13 +78,8 @@ namespace MimesisRunner
             Scene = new GameObject("InTramWaitingScene").AddComponent<InTramWaitingScene>();
             Hub.Main = Scene;
             Scene.StartSceneLoading();
-            Avatar = new GameObject("Avatar").AddComponent<ProtoActor>();
-            Avatar.steamID = LocalSteamId;
-            Avatar.nickName = Player.ActorName;
-            Avatar.IsAvatar = true;
-            Avatar.ActorType = ReluProtocol.Enum.ActorType.Player;
+            Avatar = AddActor(Player.ObjectID, LocalSteamId, Player.ActorName, true, true);
             Avatar.netSyncActorData = new NetSyncActorData { stamina = Player.StatControlUnit.GetCurrentStamina(), maxStamina = Player.StatControlUnit.GetSpecificStatValue(ReluProtocol.Enum.StatType.MaxStamina) };
-            Scene.AddActor(Player.ObjectID, Avatar, true);
             AddHud(Scene, Avatar);
             Scene.EndSceneLoading();
             Train.MarkLevelLoaded(LocalSteamId);
@@ -154,18 +149,23 @@ namespace MimesisRunner
             Scene = new GameObject("InTramWaitingScene").AddComponent<InTramWaitingScene>();
             Hub.Main = Scene;
             Scene.StartSceneLoading();
-            Avatar = new GameObject("Avatar").AddComponent<ProtoActor>();
-            Avatar.steamID = LocalSteamId;
-            Avatar.IsAvatar = true;
-            Avatar.ActorType = ReluProtocol.Enum.ActorType.Player;
-            Scene.AddActor(1, Avatar, true);
-            var hostAvatar = new GameObject("HostAvatar").AddComponent<ProtoActor>();
-            hostAvatar.steamID = hostSteamId;
-            hostAvatar.nickName = "Hôte";
-            hostAvatar.IsHost = true;
-            Scene.AddActor(2, hostAvatar);
+            Avatar = AddActor(1, LocalSteamId, null, false, true);
+            AddActor(2, hostSteamId, "Hôte", true, false);
             Scene.EndSceneLoading();
             Scene.SetEnteringCompleteAll(true);
+        }
+
+        /// <summary>A player's actor in the client scene; the local player's is the avatar.</summary>
+        private ProtoActor AddActor(int actorId, ulong steamId, string name, bool isHost, bool mine)
+        {
+            var actor = new GameObject(mine ? "Avatar" : "Actor" + actorId).AddComponent<ProtoActor>();
+            actor.steamID = steamId;
+            actor.nickName = name;
+            actor.IsHost = isHost;
+            actor.IsAvatar = mine;
+            actor.ActorType = ReluProtocol.Enum.ActorType.Player;
+            Scene.AddActor(actorId, actor, mine);
+            return actor;
         }
 
         /// <summary>One frame: the mod's update, the game's queued work, late update, the GUI passes.</summary>

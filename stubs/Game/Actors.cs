@@ -246,7 +246,8 @@ public class VPlayer : VCreature
         if (loot == null) return MsgErrorCode.RoomNotExist;
         int slot;
         var result = InventoryControlUnit.HandleAddItem(loot.Item, out slot, false);
-        if (result == MsgErrorCode.Success) { GrabbedLoot.Add(lootObjectId); VRoom.RemoveActor(lootObjectId); }
+        // Loot picked up is checked again when it is put down on the train's starting volume.
+        if (result == MsgErrorCode.Success) { loot.Item.NeedCheckReleaseOnStartingVolume = true; GrabbedLoot.Add(lootObjectId); VRoom.RemoveActor(lootObjectId); }
         return result;
     }
 
