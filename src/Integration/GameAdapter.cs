@@ -733,7 +733,7 @@ namespace MimesisPowerUps.Integration
             }
         }
         /// <summary>
-        /// A living player's item released on the train's starting volume counts once per
+        /// A player's item released on the train's starting volume counts once per
         /// expedition toward the player's item-return XP.
         /// </summary>
         internal void ItemReturned(VCreature creature, ItemElement item)
