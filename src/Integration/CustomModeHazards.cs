@@ -146,8 +146,8 @@ namespace MimesisPowerUps.Integration
             // A fixed change passes its single Value as both bounds.
             if (hp != null) harmful = harmful || IsHarmfulStat(hp.StatType, hp.Value, hp.Value);
             var randHp = __0 as GameActionChangeMutableStatRandom;
-            // For Hp, any range that can go negative counts as hostile. For example, -3..5 is
-            // blocked but 0..5 is allowed.
+            // For Hp and MaxHp, any range that can go negative counts as hostile. For example,
+            // -3..5 is blocked but 0..5 is allowed.
             if (randHp != null) harmful = harmful || IsHarmfulStat(randHp.StatType, randHp.MinValue, randHp.MaxValue);
             if (!harmful) return true;
             // Report the action as handled while skipping just this hostile effect.
@@ -156,7 +156,7 @@ namespace MimesisPowerUps.Integration
         }
         private static bool IsHarmfulStat(MutableStatType type, long min, long max)
         {
-            return (type == MutableStatType.Hp && min < 0) || (type == MutableStatType.MaxHp && max > 0);
+            return (type == MutableStatType.Hp && min < 0) || (type == MutableStatType.MaxHp && min < 0);
         }
 
         internal static bool AllowDamage(IVroom room, ApplyDamageArgs args)

@@ -566,9 +566,9 @@ namespace MimesisPowerUps.Integration
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits.Length; i++)
                 if (hits[i].collider != null && !hits[i].collider.transform.IsChildOf(actor.transform) &&
-                    hits[i].distance < distance)
-                    distance = Mathf.Max(0.05f, hits[i].distance -
-                        Mathf.Max(clearance, camera.nearClipPlane + 0.05f));
+                    hits[i].distance < direction.magnitude)
+                    distance = Mathf.Min(distance, Mathf.Max(0.05f, hits[i].distance -
+                        Mathf.Max(clearance, camera.nearClipPlane + 0.05f)));
             return focus + direction.normalized * distance;
         }
 

@@ -145,8 +145,7 @@ namespace MimesisPowerUps.Integration
                     bool currentAnchor = current == null || current == anchor;
                     foreach (MonsterControlInterest other in leases)
                         if (other != this && other.active && other.hostId == hostId && other.room == room &&
-                            other.world == world && other.anchor != null && other.anchor.ObjectID == anchor.ObjectID &&
-                            other.anchor != anchor)
+                            other.world == world && other.anchor != null && other.anchor.ObjectID == anchor.ObjectID)
                         { shared = true; break; }
                     if (currentAnchor && !shared)
                     {
@@ -154,6 +153,15 @@ namespace MimesisPowerUps.Integration
                         msg.actorIDs.Add(anchor.ObjectID);
                         host.SendToMe(msg);
                     }
+                    // The other actors this lease granted go out as well, unless the host sees them
+                    // physically or another lease of this host still grants them.
+                    HashSet<int> kept = PhysicalInterest();
+                    foreach (MonsterControlInterest other in leases)
+                        if (other != this && other.active && other.hostId == hostId && other.room == room) kept.UnionWith(other.remote.Keys);
+                    SightOutSig outSig = new SightOutSig { sightReason = SightReason.ModDebug };
+                    foreach (int id in remote.Keys)
+                        if (id != anchor.ObjectID && !kept.Contains(id)) outSig.actorIDs.Add(id);
+                    if (outSig.actorIDs.Count != 0) host.SendToMe(outSig);
                 }
                 remote.Clear();
                 // attached stays true, so a cleared lease can never be attached again.

@@ -150,7 +150,7 @@ namespace MimesisPowerUps.Integration
                 QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || hit.collider.transform.IsChildOf(this.actor.transform)
-                    || !Finite(hit.distance) || hit.distance < 0f || hit.distance >= distance)
+                    || !Finite(hit.distance) || hit.distance < 0f || hit.distance >= delta.magnitude)
                 {
                     continue;
                 }
@@ -158,7 +158,7 @@ namespace MimesisPowerUps.Integration
                 // Hits arrive unordered, so keeping the nearest leaves the camera 0.05 short of
                 // the first wall. A sphere already overlapping at the start reports distance 0 and
                 // pulls the camera to the focus.
-                distance = Mathf.Max(0f, hit.distance - 0.05f);
+                distance = Mathf.Min(distance, Mathf.Max(0f, hit.distance - 0.05f));
             }
             return focus + direction * distance;
         }

@@ -1022,7 +1022,8 @@ namespace MimesisPowerUps.Integration {
                     }
                     return parsed;
                 }
-                catch (Exception ex) { log("Réglages illisibles : " + ex.Message); }
+                // An unreadable file is left as it is; this start uses the defaults.
+                catch (Exception ex) { log("Réglages illisibles : " + ex.Message); return new ModSettings { HudLayoutVersion = 1 }; }
             }
             ModSettings result = new ModSettings { HudLayoutVersion = 1 };
             File.WriteAllText(path, JsonConvert.SerializeObject(result, Formatting.Indented), Encoding.UTF8);

@@ -145,10 +145,14 @@ internal sealed class SurvivalHunterEquipment
         adding = true;
         try
         {
-            // This also throws when called from the reload hooks.
+            // Only preparation fails here; during play and from the reload hooks the next call
+            // tries again.
             if (room.GetNewItemElement(ShellId, false, 1) is not ItemElement ammunition ||
                 player.InventoryControlUnit.HandleAddItem(ammunition, out _, true) != MsgErrorCode.NONE)
-                throw new InvalidOperationException("Impossible de fournir la réserve de cartouches.");
+            {
+                if (preparing) throw new InvalidOperationException("Impossible de fournir la réserve de cartouches.");
+                return;
+            }
             leasedItems.Add(ammunition);
         }
         finally { adding = wasAdding; }

@@ -132,9 +132,14 @@ namespace MimesisPowerUps.Integration
             try
             {
                 var ammo = room.GetNewItemElement(ShellId, false, 1);
+                // Only preparation fails here; during play and from the reload hooks the next call
+                // tries again.
                 if (ammo == null || player.InventoryControlUnit.HandleAddItem(ammo, out _, true)
-                    != ReluProtocol.Enum.MsgErrorCode.Success) throw new InvalidOperationException(
-                        "Impossible de fournir la réserve de cartouches.");
+                    != ReluProtocol.Enum.MsgErrorCode.Success)
+                {
+                    if (preparing) throw new InvalidOperationException("Impossible de fournir la réserve de cartouches.");
+                    return;
+                }
                 leasedItems.Add(ammo);
             }
             finally { adding = previous; }

@@ -450,7 +450,7 @@ namespace MimesisPowerUps.Integration {
             foreach (string id in participants) if (!disconnected.Contains(id)) {
                 ulong parsed; bool exists = false;
                 foreach (SurvivalNativePlayer player in view.Players) if (player.PlayerId == id) exists = true;
-                if (!ulong.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || !loaded.Contains(parsed) || !exists) all = false;
+                if (!ulong.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || loaded == null || !loaded.Contains(parsed) || !exists) all = false;
             }
             if (!all || !arena.IsPlayable()) { view.Ready = false; view.Entering = true; view.Status = "Chargement de la carte : attente des joueurs…"; return; }
             if (view.Entry == null) {

@@ -5,6 +5,7 @@ using System.Threading;
 using Bifrost.Cooked;
 using Mimic.Actors;
 using Mimic.Audio;
+using MimesisPowerUps.Integration;
 using MimesisRunner;
 using ReluProtocol;
 using ReluProtocol.Enum;
@@ -256,6 +257,23 @@ namespace MimesisPowerUps.Tests {
                 Tick(h, 2);
                 Assert.True(h.Player.Visible);
                 Assert.Null(dungeon.FindActorByObjectID(second.ObjectID));
+            }
+        }
+
+        // A lease replaced on the same monster, once disposed, leaves that monster to the new lease.
+        [Fact]
+        public void AReplacedLeaseLeavesTheSameMonsterToTheNewOne() {
+            using (var s = new Started()) {
+                Host h = s.Host;
+                VMonster monster = h.Train.CreateMonster(20000004, new PosWithRot { pos = new Vector3(30f, 0f, 30f) }, true, "", "", ReasonOfSpawn.StageSpawn);
+                monster.VSpace.Remove(monster); // out of the host's own sight
+                var old = new MonsterControlInterest(h.Mod.HarmonyInstance); old.Attach(h.Player, monster);
+                var current = new MonsterControlInterest(h.Mod.HarmonyInstance); current.Attach(h.Player, monster);
+                h.Player.Received.Clear();
+                old.Dispose();
+                Assert.DoesNotContain(h.Player.Received, m => m is SightOutSig);
+                current.Dispose();
+                Assert.Equal(new[] { monster.ObjectID }, Assert.IsType<SightOutSig>(Assert.Single(h.Player.Received)).actorIDs);
             }
         }
     }

@@ -329,6 +329,10 @@ namespace MimesisPowerUps.Tests {
                     again.Press(KeyCode.F3);
                     Assert.True(Shows(again, "POTIONS D'XP"));
                 } finally { again.Quit(); }
+                // A file that no longer parses is left as the user wrote it.
+                File.WriteAllText(path, "{ \"TabKey\": \"F2\",");
+                Host.Start(s.Data).Quit();
+                Assert.Equal("{ \"TabKey\": \"F2\",", File.ReadAllText(path));
             }
         }
     }

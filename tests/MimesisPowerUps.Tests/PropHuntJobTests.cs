@@ -202,6 +202,13 @@ namespace MimesisPowerUps.Tests {
                 Assert.Equal(new[] { 1000, 3000 }, host.Player.InventoryControlUnit.GetAllItemElements().Values.Select(i => i.ItemMasterID).OrderBy(i => i));
                 Assert.Empty(bob.InventoryControlUnit.GetAllItemElements());
                 Assert.Equal(MsgErrorCode.Success, bob.CanAction(0));
+                // Out of shells with every slot taken: the reload is refused and the round goes on.
+                var inventory = host.Player.InventoryControlUnit;
+                inventory.RemoveInvenItem(inventory.GetAllItemElements().Single(p => p.Value.ItemMasterID == 3000).Key, true, true);
+                int taken; for (int i = 0; i < 6; i++) inventory.HandleAddItem(host.Train.GetNewItemElement(5001, false, 1), out taken, true);
+                Assert.Equal(MsgErrorCode.ForbiddenRequest, inventory.HandleReloadWeapon());
+                for (int i = 0; i < 10; i++) { host.Step(); Thread.Sleep(50); }
+                Assert.True(Shows(host, "PROP HUNT  "));
             }
         }
 
@@ -315,7 +322,10 @@ namespace MimesisPowerUps.Tests {
                 arena.ExecuteFieldSkillSpawn(4000, new PosWithRot { pos = new Vector3(1, 0, 1) });
                 Assert.True(arena.RunEventActionInternal(new GameActionInstantKill()));
                 Assert.True(arena.RunEventActionInternal(new GameActionChangeMutableStat { StatType = MutableStatType.Hp, Value = 5 }));
-                Assert.Equal(new[] { "GameActionChangeMutableStat" }, arena.ActionLog);
+                // Max HP raised passes, max HP lowered is blocked.
+                Assert.True(arena.RunEventActionInternal(new GameActionChangeMutableStat { StatType = MutableStatType.MaxHp, Value = 5 }));
+                Assert.True(arena.RunEventActionInternal(new GameActionChangeMutableStatRandom { StatType = MutableStatType.MaxHp, MinValue = -5, MaxValue = 5 }));
+                Assert.Equal(new[] { "GameActionChangeMutableStat", "GameActionChangeMutableStat" }, arena.ActionLog);
                 Assert.Equal(MsgErrorCode.FailedSend, bob.HandleGrapLootingObject(1, 0));
                 Assert.Equal(MsgErrorCode.FailedSend, bob.HandleHangItem(0, 0));
                 // Of the level's spawn markers, only the random item box spawns.
