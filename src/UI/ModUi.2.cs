@@ -391,13 +391,12 @@ namespace MimesisPowerUps.UI
             // happens while cheats are available.
             ConsumeCheatShortcutEvent();
             EnsureStyles();
-            // The GUI matrix, colour, enabled flag and depth are saved here and restored in the
-            // finally block. This includes the early returns below, so other OnGUI code never sees
-            // this overlay's scaling.
+            // The GUI matrix, colour and enabled flag are saved here and restored in the finally
+            // block. This includes the early returns below, so other OnGUI code never sees this
+            // overlay's scaling. The depth is this script's own and stays set when OnGUI returns.
             Matrix4x4 matrix = GUI.matrix;
             Color color = GUI.color;
             bool enabled = GUI.enabled;
-            int depth = GUI.depth;
             bool staminaReplaced = false;
             try
             {
@@ -458,7 +457,6 @@ namespace MimesisPowerUps.UI
                 GUI.matrix = matrix;
                 GUI.color = color;
                 GUI.enabled = enabled;
-                GUI.depth = depth;
                 // OnGUI runs several times per frame (layout, input and repaint events), and
                 // DrawXp can return early on some passes. The stamina replacement is therefore
                 // pushed to the host once per frame, on the Repaint pass only, so it does not

@@ -310,12 +310,12 @@ namespace MimesisPowerUps.UI
             SyncMonsterPreview();
             ConsumeCheatShortcutEvent();
             EnsureStyles();
-            // GUI matrix, color, enabled and depth are global. They are restored in the finally
-            // block, so GUI drawn after this is not affected.
+            // GUI matrix, color and enabled are global. They are restored in the finally block, so
+            // GUI drawn after this is not affected. The depth is this script's own and stays set
+            // when OnGUI returns.
             Matrix4x4 oldMatrix = GUI.matrix;
             Color oldColor = GUI.color;
             bool oldEnabled = GUI.enabled;
-            int oldDepth = GUI.depth;
             bool stamina = false;
             try
             {
@@ -383,7 +383,6 @@ namespace MimesisPowerUps.UI
                 GUI.matrix = oldMatrix;
                 GUI.color = oldColor;
                 GUI.enabled = oldEnabled;
-                GUI.depth = oldDepth;
                 // Stamina replacement is reported only on Repaint, the pass in which DrawXp
                 // paints. Paths that return early report false, so the replacement is turned off.
                 if (Event.current.type == EventType.Repaint) SetStaminaReplaced(stamina);
