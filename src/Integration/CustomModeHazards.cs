@@ -156,7 +156,7 @@ namespace MimesisPowerUps.Integration
         }
         private static bool IsHarmfulStat(MutableStatType type, long min, long max)
         {
-            return (type == MutableStatType.Hp && min < 0) || (type == MutableStatType.MaxHp && min < 0);
+            return (type == MutableStatType.Hp || type == MutableStatType.MaxHp) && min < 0;
         }
 
         internal static bool AllowDamage(IVroom room, ApplyDamageArgs args)
