@@ -319,8 +319,8 @@ namespace MimesisPowerUps.Core {
                 }
                 // Resume an interior bounds tree without recursion or FIFO queues.
                 if (leaf >= 0) {
-                    var node = level.Nodes[leaf];
-                    if (leafItem >= node.Start + node.Count) { leaf = -1; continue; }
+                    var leafNode = level.Nodes[leaf];
+                    if (leafItem >= leafNode.Start + leafNode.Count) { leaf = -1; continue; }
                     var item = level.Items[leafItem++]; ++tested; ++CellTests; float ix, iy, iz;
                     // Bits are row-major and least-significant bit first. Cell 10 is bit 2 of byte
                     // 1. The first indoor hit marks the cell and moves straight on to the next
@@ -329,10 +329,10 @@ namespace MimesisPowerUps.Core {
                     continue;
                 }
                 if (pending.Count == 0) { AdvanceCell(); continue; }
-                int index = pending.Pop(); var node2 = level.Nodes[index]; ++tested; ++CellTests;
-                if (node2.MaxX < left || node2.MinX > right || node2.MaxZ < bottom || node2.MinZ > top) continue;
+                int index = pending.Pop(); var node = level.Nodes[index]; ++tested; ++CellTests;
+                if (node.MaxX < left || node.MinX > right || node.MaxZ < bottom || node.MinZ > top) continue;
                 // Pushing Right first makes Left pop first, giving a depth-first walk.
-                if (node2.Left < 0) { leaf = index; leafItem = node2.Start; } else { pending.Push(node2.Right); pending.Push(node2.Left); }
+                if (node.Left < 0) { leaf = index; leafItem = node.Start; } else { pending.Push(node.Right); pending.Push(node.Left); }
             }
             return tested;
         }
