@@ -115,12 +115,12 @@ namespace MimesisPowerUps.Core {
             // Each card draws its own milestone rarity, so the two may differ.
             PowerUpOffer first=GenerateWithRarity(stats,shame,DrawMilestoneRarity());
             PowerUpOffer second=GenerateWithRarity(stats,shame,DrawMilestoneRarity());
-            int secondBonus=(int)second.Rarity;
+            int secondBonusTier=(int)second.Rarity;
             // GenerateValues takes a bonus tier directly, so the shame tier drop must be
             // reapplied. The stored malus tier is already raised.
-            if(shame&&options.ShamePolicy==ShamePolicy.LowerBonusHigherMalus)secondBonus=Math.Max(0,secondBonus-1);
+            if(shame&&options.ShamePolicy==ShamePolicy.LowerBonusHigherMalus)secondBonusTier=Math.Max(0,secondBonusTier-1);
             // Rerolls only the values, at most 32 times. The cards can still match afterwards.
-            for(int attempt=0;attempt<32&&Same(first,second);attempt++)second=GenerateValues(stats,shame,second.Rarity,second.MalusTier,secondBonus);
+            for(int attempt=0;attempt<32&&Same(first,second);attempt++)second=GenerateValues(stats,shame,second.Rarity,second.MalusTier,secondBonusTier);
             return new[]{first,second};
         }
         /// <summary>
