@@ -492,7 +492,7 @@ namespace MimesisPowerUps.UI
                 inventoryBounds,
                 XpOffsetX,
                 XpOffsetY);
-            Color oldAccent = new Color(1f, 0.46f, 0.12f, 1f);
+            Color staminaColor = new Color(1f, 0.46f, 0.12f, 1f);
             bool stamina = false;
             IPlayerHudHost playerHud = _host as IPlayerHudHost;
             float current = 0f, max = 0f;
@@ -505,11 +505,11 @@ namespace MimesisPowerUps.UI
             // returns false.
             if (hasStamina && !float.IsNaN(current) && !float.IsInfinity(current) && !float.IsNaN(max) && !float.IsInfinity(max) && max > 0f)
             {
-                ShadowLabel(hud.StaminaLabel, "STAM", Style(10, oldAccent, FontStyle.Bold, TextAnchor.MiddleCenter));
+                ShadowLabel(hud.StaminaLabel, "STAM", Style(10, staminaColor, FontStyle.Bold, TextAnchor.MiddleCenter));
                 Rect trackRect = hud.StaminaRail;
                 Fill(new Rect(trackRect.x - 1f, trackRect.y - 1f, trackRect.width + 2f, trackRect.height + 2f), new Color(0f, 0f, 0f, 0.7f));
                 Fill(trackRect, new Color(.2f,.1f,.035f,.82f));
-                Fill(new Rect(trackRect.x, trackRect.y, trackRect.width * Mathf.Clamp01(current / max), trackRect.height), oldAccent);
+                Fill(new Rect(trackRect.x, trackRect.y, trackRect.width * Mathf.Clamp01(current / max), trackRect.height), staminaColor);
                 stamina = true;
             }
 
@@ -572,9 +572,9 @@ namespace MimesisPowerUps.UI
                 {
                     PlayerRow player = _state.Players[i]; if (player == null) continue;
                     float y = i * roster.RowHeight - _spectatorScroll;
-                    bool dead = player.Id != _state.LocalPlayerId && player.Alive;
-                    Fill(new Rect(1f,y+(roster.RowHeight-5f)/2f,5f,5f), dead ? Good : Bad);
-                    rowStyle.normal.textColor = player.Id == _state.LocalPlayerId ? Accent : (dead ? Color.white : Muted);
+                    bool watchable = player.Id != _state.LocalPlayerId && player.Alive;
+                    Fill(new Rect(1f,y+(roster.RowHeight-5f)/2f,5f,5f), watchable ? Good : Bad);
+                    rowStyle.normal.textColor = player.Id == _state.LocalPlayerId ? Accent : (watchable ? Color.white : Muted);
                     GUI.Label(new Rect(16f,y,roster.View.width-16f,roster.RowHeight), Safe(player.Name,"Joueur"), rowStyle);
                 }
             }
