@@ -55,7 +55,7 @@ namespace MimesisPowerUps.UI
         public KeyCode ToggleKey = KeyCode.Tab;
         public KeyCode ShopKey = KeyCode.F6;
         public float XpOffsetX;
-        public float XpOffsetY = 200f;
+        public float XpOffsetY = UiLayout.DefaultXpOffsetY;
         public float UiScale = 1f;
 
         private static readonly Color Backdrop = new Color(0.035f, 0.055f, 0.07f, 0.98f);
