@@ -170,10 +170,10 @@ namespace MimesisPowerUps.UI
             // panel is drawn this pass.
             if (Button(new Rect(panel.xMax - 108f, panel.y + 17f, 86f, 32f), "Fermer")) { _cheatsOpen = false; SyncMonsterPreview(); SyncInputCapture(); return; }
 
-            bool prop = _host is ISurvivalUiHost;
+            bool propHuntAvailable = _host is ISurvivalUiHost;
             // The tab width is computed from the number of tabs. Each tab keeps a fixed slot, so a
             // missing capability leaves a gap instead of shifting the tabs after it.
-            int tabCount = prop ? 5 : 4;
+            int tabCount = propHuntAvailable ? 5 : 4;
             float tabWidth = Mathf.Min(130f, (panel.width - 38f - tabCount * 10f) / tabCount);
             float tabPitch = tabWidth + 10f;
             if (Button(new Rect(panel.x + 24f, panel.y + 104f, tabWidth, 32f), "Objets", _cheatTab == 0)) SetCheatTab(0);
@@ -182,12 +182,12 @@ namespace MimesisPowerUps.UI
             if (consoleAvailable && Button(new Rect(panel.x + 24f + tabPitch * 2f, panel.y + 104f, tabWidth, 32f), "Commandes", _cheatTab == 2)) SetCheatTab(2);
             bool monstersAvailable = _host is IHostMonsterCheats;
             if (monstersAvailable && Button(new Rect(panel.x + 24f + tabPitch * 3f, panel.y + 104f, tabWidth, 32f), "Monstres", _cheatTab == 3)) SetCheatTab(3);
-            if (prop && Button(new Rect(panel.x + 24f + tabPitch * 4f, panel.y + 104f, tabWidth, 32f), "Prop Hunt", _cheatTab == 4)) SetCheatTab(4);
+            if (propHuntAvailable && Button(new Rect(panel.x + 24f + tabPitch * 4f, panel.y + 104f, tabWidth, 32f), "Prop Hunt", _cheatTab == 4)) SetCheatTab(4);
             // Falls back to the Objects tab when the host lacks the capability behind the selected
             // tab.
             if (_cheatTab == 2 && !consoleAvailable) _cheatTab = 0;
             if (_cheatTab == 3 && !monstersAvailable) _cheatTab = 0;
-            if (_cheatTab == 4 && !prop) _cheatTab = 0;
+            if (_cheatTab == 4 && !propHuntAvailable) _cheatTab = 0;
             GUI.Label(new Rect(panel.xMax - 230f, panel.y + 138f, 200f, 22f), "² ou Échap pour fermer", _small);
 
             Rect body = new Rect(panel.x + 24f, panel.y + 174f, panel.width - 48f, Mathf.Max(120f, panel.height - 244f));
