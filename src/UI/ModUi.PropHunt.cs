@@ -326,16 +326,15 @@ namespace MimesisPowerUps.UI
         private void DrawSurvivalTestToolContents(Rect body)
         {
             GUIStyle text = Style(17, Color.white, FontStyle.Normal, TextAnchor.MiddleLeft); text.wordWrap = true;
-            Rect region = body;
-            GUI.Label(new Rect(region.x, region.y, region.width, 35f), "TEST SOLO EN COURS", _heading);
-            GUI.Label(new Rect(region.x, region.y + 47f, region.width, 170f),
+            GUI.Label(new Rect(body.x, body.y, body.width, 35f), "TEST SOLO EN COURS", _heading);
+            GUI.Label(new Rect(body.x, body.y + 47f, body.width, 170f),
                 "Explore librement le bâtiment déguisé en objet.\nR : nouvel objet aléatoire (2 s).\n\nAucun adversaire ni chrono, aucune victoire ou défaite.\nTAB : plan du bâtiment et positions de ton équipe.\nFerme les outils avec ² pour reprendre le contrôle.", text);
-            if (Button(new Rect(region.x, region.y + 230f, Mathf.Min(245f, region.width), 38f), "Revenir au train", highlight: true, enabled: _survivalView.CanReturn))
+            if (Button(new Rect(body.x, body.y + 230f, Mathf.Min(245f, body.width), 38f), "Revenir au train", highlight: true, enabled: _survivalView.CanReturn))
             {
                 try { _survivalNotice = ""; ((ISurvivalUiHost)_host).ReturnFromSurvival(); ReadSurvivalState(); }
                 catch { _survivalNotice = "Retour impossible pour le moment. Réessaie."; }
             }
-            GUI.Label(new Rect(region.x, region.y + 281f, region.width, 60f), !string.IsNullOrEmpty(_survivalNotice) ? _survivalNotice : (_survivalView.Notice ?? ""), _small);
+            GUI.Label(new Rect(body.x, body.y + 281f, body.width, 60f), !string.IsNullOrEmpty(_survivalNotice) ? _survivalNotice : (_survivalView.Notice ?? ""), _small);
         }
 
         private static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
