@@ -433,10 +433,10 @@ namespace MimesisPowerUps.UI
                     // Only living markers on the local player's side, with an id and a finite
                     // position, and only the first one per player.
                     if (marker == null || !marker.Alive || marker.IsHunter != _survivalView.IsHunter || string.IsNullOrEmpty(marker.PlayerId) || !Finite(marker.X) || !Finite(marker.Z) || !drawnPlayers.Add(marker.PlayerId)) continue;
-                    bool atAlliedRoll = false;
+                    bool listedAlly = false;
                     // The roster must also list that player alive and on the same side.
-                    foreach (SurvivalPlayerView player in roster) if (player.Id == marker.PlayerId && player.Alive && player.IsHunter == _survivalView.IsHunter) { atAlliedRoll = true; break; }
-                    if (!atAlliedRoll) continue;
+                    foreach (SurvivalPlayerView player in roster) if (player.Id == marker.PlayerId && player.Alive && player.IsHunter == _survivalView.IsHunter) { listedAlly = true; break; }
+                    if (!listedAlly) continue;
                     // Allies on another floor are counted for the legend instead of drawn.
                     if (marker.FloorIndex != floor) { hiddenAllies++; continue; }
                     Vector2 point = SurvivalMapPoint(content, map, marker.X, marker.Z);
@@ -538,15 +538,15 @@ namespace MimesisPowerUps.UI
             Vector2 right = new Vector2(12f - sin * 6f + px * 6f, 12f - cos * 6f + py * 6f);
             Vector2 left = new Vector2(12f - sin * 6f - px * 6f, 12f - cos * 6f - py * 6f);
             Color[] pixels = new Color[24 * 24];
-            for (int py2 = 0; py2 < 24; py2++)
-                for (int px2 = 0; px2 < 24; px2++)
+            for (int pixelY = 0; pixelY < 24; pixelY++)
+                for (int pixelX = 0; pixelX < 24; pixelX++)
                 {
-                    Vector2 point = new Vector2(px2 + 0.5f, py2 + 0.5f);
+                    Vector2 point = new Vector2(pixelX + 0.5f, pixelY + 0.5f);
                     float first = TriangleSide(point, tip, right), second = TriangleSide(point, right, left), third = TriangleSide(point, left, tip);
                     // Both windings count as inside, so the test holds whatever the vertex order.
                     bool inside = first >= 0f && second >= 0f && third >= 0f || first <= 0f && second <= 0f && third <= 0f;
                     // Rows are flipped because SetPixels puts row 0 at the bottom.
-                    if (inside) pixels[(23 - py2) * 24 + px2] = Accent;
+                    if (inside) pixels[(23 - pixelY) * 24 + pixelX] = Accent;
                 }
             Texture2D texture = new Texture2D(24, 24, TextureFormat.RGBA32, false);
             texture.hideFlags = HideFlags.HideAndDontSave; texture.filterMode = FilterMode.Point; texture.wrapMode = TextureWrapMode.Clamp;
