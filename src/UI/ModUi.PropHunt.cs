@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using MimesisPowerUps.Core;
 using UnityEngine;
 
 namespace MimesisPowerUps.UI
@@ -465,7 +466,7 @@ namespace MimesisPowerUps.UI
         private bool EnsureSurvivalPlanTexture(SurvivalMinimapView map)
         {
             // Each side of the grid must be between 1 and 128 cells.
-            if (map.GridWidth < 1 || map.GridHeight < 1 || map.GridWidth > 128 || map.GridHeight > 128 || string.IsNullOrEmpty(map.Cells)) return false;
+            if (map.GridWidth < 1 || map.GridHeight < 1 || map.GridWidth > SurvivalMapRaster.MaximumDimension || map.GridHeight > SurvivalMapRaster.MaximumDimension || string.IsNullOrEmpty(map.Cells)) return false;
             // One bit per cell, rounded up to bytes. 10×10 is 100 bits, so 13 bytes, which base64
             // encodes to ((13 + 2) / 3) × 4 = 20 characters. Any other length is refused before
             // decoding.
