@@ -153,13 +153,13 @@ namespace MimesisPowerUps.UI
             // The level box fills the space under the inventory, 4 in from each side. It is hidden
             // under 18 and compact, with no label, under 23. Example: 40 free gives 32, an 11
             // label and a 21 value.
-            var levelHeight = height - 4f - levelTop;
-            result.ShowLevel = levelHeight >= 18f;
+            var availableHeight = height - 4f - levelTop;
+            result.ShowLevel = availableHeight >= 18f;
             var levelWidth = Mathf.Min(180f, width - 24f);
             var levelCenter = width * 0.5f;
             if (result.ShowLevel)
             {
-                var boundedHeight = Mathf.Min(LevelHeight, levelHeight);
+                var boundedHeight = Mathf.Min(LevelHeight, availableHeight);
                 result.CompactLevel = boundedHeight < 23f;
                 var labelHeight = result.CompactLevel
                     ? 0f
@@ -195,13 +195,13 @@ namespace MimesisPowerUps.UI
             float x, y;
             offsetX = Finite(offsetX) ? offsetX : 0f;
             offsetY = Finite(offsetY) ? offsetY : DefaultXpOffsetY;
-            var hasMeasuredExperience = hasInventory && Finite(physicalBounds.x) &&
+            var hasMeasuredInventory = hasInventory && Finite(physicalBounds.x) &&
                 Finite(physicalBounds.y) && Finite(physicalBounds.width) &&
                 Finite(physicalBounds.height) && physicalBounds.width > 1f &&
                 physicalBounds.height > 1f;
             // Requires room above the inventory for the bar plus two gaps: 62 at the default
             // height of 38.
-            var hasSpaceAboveInventory = hasMeasuredExperience &&
+            var hasSpaceAboveInventory = hasMeasuredInventory &&
                 physicalBounds.yMin / safeScale >= xpHeight + XpGap + XpGap;
             x = width * 0.5f;
             y = height - offsetY;
