@@ -80,13 +80,13 @@ namespace MimesisPowerUps.Integration
                         return;
                     }
 
-                    Vector2 current2 = currentRoot.anchoredPosition;
+                    Vector2 rootPosition = currentRoot.anchoredPosition;
                     if (!ownsPosition)
                     {
                         inventory = current;
                         inventoryRoot = currentRoot;
-                        originalPosition = current2;
-                        appliedPosition = current2;
+                        originalPosition = rootPosition;
+                        appliedPosition = rootPosition;
                         ownsPosition = true;
                     }
                     else
@@ -94,22 +94,22 @@ namespace MimesisPowerUps.Integration
                         // Only accept the game's own position changes made after
                         // open. Our horizontal shift is added separately and must
                         // never become its new base.
-                        if (current2.x != appliedPosition.x) originalPosition.x = current2.x;
-                        if (current2.y != appliedPosition.y) originalPosition.y = current2.y;
+                        if (rootPosition.x != appliedPosition.x) originalPosition.x = rootPosition.x;
+                        if (rootPosition.y != appliedPosition.y) originalPosition.y = rootPosition.y;
                     }
 
                     // Computed from the current position, which already holds the previous shift,
                     // so repeated calls converge instead of accumulating. For example, root x 40,
                     // visual center -100 and screen center 0 give 140.
-                    float appliedX = current2.x + screenCenter.x - visualCenter.x;
+                    float appliedX = rootPosition.x + screenCenter.x - visualCenter.x;
                     if (!Finite(appliedX))
                     {
                         Restore();
                         return;
                     }
-                    appliedPosition = new Vector2(appliedX, current2.y);
+                    appliedPosition = new Vector2(appliedX, rootPosition.y);
                     // The write is skipped when the root already sits at the applied x.
-                    if (current2.x != appliedX) currentRoot.anchoredPosition = appliedPosition;
+                    if (rootPosition.x != appliedX) currentRoot.anchoredPosition = appliedPosition;
                 }
                 catch
                 {
