@@ -302,10 +302,10 @@ namespace MimesisPowerUps.Integration
         internal void ReconcileNativeModalCursor()
         {
             if (nativeModalCursor == null) nativeModalCursor = new NativeModalCursorLease();
-            bool captured;
-            var readLegacyState = NativeModalCursorLease.TryReadNativeModal(out captured);
-            if (nativeModalCursor.Reconcile(Hub.Main, readLegacyState && CanRenderModUi, Application.isFocused,
-                    captured, out var lockState, out var visible))
+            bool modal;
+            var modalRead = NativeModalCursorLease.TryReadNativeModal(out modal);
+            if (nativeModalCursor.Reconcile(Hub.Main, modalRead && CanRenderModUi, Application.isFocused,
+                    modal, out var lockState, out var visible))
             {
                 // While the overlay holds the cursor, the reconciled state is saved for
                 // restoration instead of applied.
@@ -709,12 +709,12 @@ namespace MimesisPowerUps.Integration
                 lock (begunRooms) if (!begunRooms.Add(key)) return;
                 returnedItems = new ItemReturnLedger();
                 var info = Read(room, "_dungeonMasterInfo");
-                int level = Convert.ToInt32(Read(info, "HazardLevel"), CultureInfo.InvariantCulture);
-                int numeric = Convert.ToInt32(Read(info, "RewardLevel"), CultureInfo.InvariantCulture);
+                int hazardLevel = Convert.ToInt32(Read(info, "HazardLevel"), CultureInfo.InvariantCulture);
+                int rewardLevel = Convert.ToInt32(Read(info, "RewardLevel"), CultureInfo.InvariantCulture);
                 string map = Convert.ToString(Read(info, "mapName"), CultureInfo.InvariantCulture) ?? "";
                 // Jackpot needs both levels at zero and "JACKPOT" in the map name, ignoring case.
-                var jackpot = level == 0 && numeric == 0 && map.IndexOf("JACKPOT", StringComparison.OrdinalIgnoreCase) >= 0;
-                sink.OnExpeditionBegin(key, level, numeric, jackpot);
+                var jackpot = hazardLevel == 0 && rewardLevel == 0 && map.IndexOf("JACKPOT", StringComparison.OrdinalIgnoreCase) >= 0;
+                sink.OnExpeditionBegin(key, hazardLevel, rewardLevel, jackpot);
             }
         }
         internal void RoomEnding(DungeonRoom room, DungeonState next)
