@@ -38,7 +38,7 @@ namespace MimesisPowerUps.Integration
         {
             // Empty when the Steam call throws, so a Steam-less session has no id and gets no run
             // generation.
-            get { try { var s = SteamUser.GetSteamID(); return s.m_SteamID.ToString(CultureInfo.InvariantCulture); } catch { return ""; } }
+            get { try { return SteamUser.GetSteamID().m_SteamID.ToString(CultureInfo.InvariantCulture); } catch { return ""; } }
         }
         public bool IsInShop
         {
@@ -608,7 +608,7 @@ namespace MimesisPowerUps.Integration
             var value = original * percent / 100.0;
             // Rounds half away from zero and never returns below 1: 5 at 50% gives 3, 3 at 10%
             // gives 1. Values past the long range clamp to long.MaxValue.
-            return Math.Max(1, value >= 9.223372036854775807E+18 ? long.MaxValue : (long)Math.Round(value, MidpointRounding.AwayFromZero));
+            return Math.Max(1, value >= long.MaxValue ? long.MaxValue : (long)Math.Round(value, MidpointRounding.AwayFromZero));
         }
         private Core.StatBlock Stats(string id) { return sink.GetStats(id) ?? new Core.StatBlock(); }
         internal long ScaleRadiationMaximum(object context, long original)
