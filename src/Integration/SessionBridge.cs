@@ -870,7 +870,7 @@ namespace MimesisPowerUps.Integration {
                     } catch (Exception ex) {
                         // The pending entry is removed only if it is still this operation, so a
                         // newer purchase is never unblocked by mistake.
-                        string ignored; if (purchasesPending.TryGetValue(purchaseKey, out ignored) && ignored == operationId) purchasesPending.Remove(purchaseKey);
+                        string currentOperation; if (purchasesPending.TryGetValue(purchaseKey, out currentOperation) && currentOperation == operationId) purchasesPending.Remove(purchaseKey);
                         log("Achat Power-Ups interrompu : " + ex.Message);
                     }
                     return;
@@ -882,9 +882,7 @@ namespace MimesisPowerUps.Integration {
                     // The actor's inventory exists here because PotionCount returned more than
                     // zero for it.
                     Dictionary<int, int> inventory = potions[actor];
-                    int key = message.PotionXp;
-                    int value = inventory[key] - 1;
-                    inventory[key] = value;
+                    inventory[message.PotionXp]--;
                     dirty = true; revision++;
                 }
             }
@@ -1113,9 +1111,9 @@ namespace MimesisPowerUps.Integration {
             value.Potions = ValidatePotions(value.Potions);
             // The snapshot goes through a fresh engine, so a snapshot the engine cannot restore
             // fails here, before it replaces the live store.
-            ProgressionEngine one = NewEngine();
-            one.Restore(value.Progress);
-            value.Progress = one.GetSnapshot();
+            ProgressionEngine fresh = NewEngine();
+            fresh.Restore(value.Progress);
+            value.Progress = fresh.GetSnapshot();
             return value;
         }
 
