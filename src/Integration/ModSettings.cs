@@ -6,7 +6,7 @@ namespace MimesisPowerUps.Integration
     public sealed class ModSettings
     {
         public float XpOffsetX;
-        public float XpOffsetY = 200f;
+        public float XpOffsetY = UI.UiLayout.DefaultXpOffsetY;
         /// <summary>Clamped to 0.65–1.5 when the UI is built.</summary>
         public float UiScale = 1f;
         /// <summary>KeyCode names, read case-insensitively; an unknown name keeps the default key.</summary>

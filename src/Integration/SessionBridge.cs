@@ -1013,7 +1013,7 @@ namespace MimesisPowerUps.Integration {
                     if (parsed.HudLayoutVersion < 1) {
                         // An offset still at the old default of 155 moves to 200. Any other value
                         // is kept, and the version mark stops this from running again.
-                        if (Math.Abs(parsed.XpOffsetY - 155f) < .01f) parsed.XpOffsetY = 200f;
+                        if (Math.Abs(parsed.XpOffsetY - 155f) < .01f) parsed.XpOffsetY = UI.UiLayout.DefaultXpOffsetY;
                         parsed.HudLayoutVersion = 1;
                         try { File.WriteAllText(path, JsonConvert.SerializeObject(parsed, Formatting.Indented), Encoding.UTF8); }
                         catch (Exception ex) { log("Migration des réglages HUD non enregistrée : " + ex.Message); }
