@@ -1257,7 +1257,7 @@ namespace MimesisPowerUps.Integration {
         /// <summary>
         /// Each prop side must be finite and between 0.06 and 4.
         /// </summary>
-        static bool PropDimension(float value) { return !float.IsNaN(value) && !float.IsInfinity(value) && value >= .06f && value <= 4f; }
+        static bool PropDimension(float value) { return !float.IsNaN(value) && !float.IsInfinity(value) && value >= PropHuntHitboxes.MinimumSize && value <= PropHuntHitboxes.MaximumSize; }
         void ResetPropRequestSequences() { propRequestSequences.Clear(); propRequestNextAt.Clear(); propRequestScope = ""; propOutboundSequence = 0; }
 
         bool SurvivalActive {
@@ -1495,7 +1495,7 @@ namespace MimesisPowerUps.Integration {
             UI.SurvivalView view = message.Survival;
             // A client refuses views marked as host or test, since test rounds are host-only.
             if (view == null || view.LocalPlayerId != game.LocalPlayerId || view.IsHost || view.TestMode || !Enum.IsDefined(typeof(UI.SurvivalStage), view.Stage) || message.Protocol != 7 ||
-                view.SecondsRemaining < 0 || view.SecondsRemaining > 900 || view.RoundId == null || view.RoundId.Length > 64 || view.Players == null || view.Players.Count > 18 || view.ChangePropCooldownSeconds < 0 || view.ChangePropCooldownSeconds > 2 ||
+                view.SecondsRemaining < 0 || view.SecondsRemaining > SurvivalEngine.DurationSeconds || view.RoundId == null || view.RoundId.Length > 64 || view.Players == null || view.Players.Count > 18 || view.ChangePropCooldownSeconds < 0 || view.ChangePropCooldownSeconds > 2 ||
                 view.RequiredHunters < 0 || view.RequiredHunters > 3) return false;
             bool active = view.Stage >= UI.SurvivalStage.Loading;
             var ids = new HashSet<string>(StringComparer.Ordinal); var actors = new HashSet<int>(); int hunters = 0; UI.SurvivalPlayerView self = null;
@@ -1552,7 +1552,7 @@ namespace MimesisPowerUps.Integration {
             // one bit per cell that is 2048 bytes, and Base64 of 2048 bytes is 4 * ceil(2048 / 3)
             // = 2732 characters. Longer text can never decode to a legal raster, so it is refused
             // before decoding.
-            if (map.GridWidth < 1 || map.GridWidth > 128 || map.GridHeight < 1 || map.GridHeight > 128 || map.FloorCount < 1 || map.FloorCount > 8 || map.FloorIndex < 0 || map.FloorIndex >= map.FloorCount || map.MaxX - map.MinX < .001f || map.MaxZ - map.MinZ < .001f || map.Cells.Length > 2732) return false;
+            if (map.GridWidth < 1 || map.GridWidth > SurvivalMapRaster.MaximumDimension || map.GridHeight < 1 || map.GridHeight > SurvivalMapRaster.MaximumDimension || map.FloorCount < 1 || map.FloorCount > SurvivalMapRaster.MaximumFloors || map.FloorIndex < 0 || map.FloorIndex >= map.FloorCount || map.MaxX - map.MinX < .001f || map.MaxZ - map.MinZ < .001f || map.Cells.Length > 2732) return false;
             try {
                 byte[] bitmap = Convert.FromBase64String(map.Cells);
                 int bitCount = map.GridWidth * map.GridHeight;
