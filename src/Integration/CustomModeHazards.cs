@@ -142,13 +142,13 @@ namespace MimesisPowerUps.Integration
             if (!SurvivalNativeWorld.IsSurvivalRoom(__instance)) return true;
             // Instant kills and abnormal statuses are always treated as hostile here.
             bool harmful = __0 is GameActionInstantKill || __0 is GameActionAddAbnormal;
-            var hp = __0 as GameActionChangeMutableStat;
+            var statChange = __0 as GameActionChangeMutableStat;
             // A fixed change passes its single Value as both bounds.
-            if (hp != null) harmful = harmful || IsHarmfulStat(hp.StatType, hp.Value, hp.Value);
-            var randHp = __0 as GameActionChangeMutableStatRandom;
+            if (statChange != null) harmful = harmful || IsHarmfulStat(statChange.StatType, statChange.Value, statChange.Value);
+            var randomStatChange = __0 as GameActionChangeMutableStatRandom;
             // For Hp and MaxHp, any range that can go negative counts as hostile. For example,
             // -3..5 is blocked but 0..5 is allowed.
-            if (randHp != null) harmful = harmful || IsHarmfulStat(randHp.StatType, randHp.MinValue, randHp.MaxValue);
+            if (randomStatChange != null) harmful = harmful || IsHarmfulStat(randomStatChange.StatType, randomStatChange.MinValue, randomStatChange.MaxValue);
             if (!harmful) return true;
             // Report the action as handled while skipping just this hostile effect.
             __result = true;
