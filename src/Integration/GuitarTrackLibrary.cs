@@ -34,7 +34,7 @@ namespace MimesisPowerUps.Integration
         public const float MaximumDurationSeconds = 30f * 60f;
         private const int MaximumRequests = 2;
         private const int MaximumCachedClips = 3;
-        private const long MaximumFileBytes = 134217728L;
+        private const long MaximumFileBytes = GuitarTrackCatalog.MaximumFileBytes;
 
         public GuitarTrackLibrary(string songsDirectory, Action<string> logger)
         {
