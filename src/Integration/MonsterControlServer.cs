@@ -918,7 +918,7 @@ namespace MimesisPowerUps.Integration
             controlledRoom.IterateAllPlayer(delegate(VPlayer candidate)
             {
                 if (candidate == null || ReferenceEquals(candidate, host) ||
-                    MonsterBodyLease.IsLeased(candidate) || ((int)candidate.UntargetReason & 8) != 0 || candidate.Wasted ||
+                    MonsterBodyLease.IsLeased(candidate) || (candidate.UntargetReason & Mimic.Actors.UntargetReason.UTR_PASSIVE_CONTROL) != 0 || candidate.Wasted ||
                     candidate.LifeCycle != VCreatureLifeCycle.Alive) return;
                 Vector3 spoke = candidate.PositionVector - origin;
                 if (!monster.SkillControlUnit.CanUseSkillByRange(candidate, info.MinRange, info.MaxRange, info.AllowRange)) return;

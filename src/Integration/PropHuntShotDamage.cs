@@ -58,7 +58,7 @@ namespace MimesisPowerUps.Integration
             ItemElement selected;
             if (!__instance.GetAllItemElements().TryGetValue(__instance.GetCurrentInvenSlotIndex(), out selected)) return;
             var weapon = selected as EquipmentItemElement;
-            if (weapon == null || weapon.ItemMasterID != 1000 || weapon.RemainAmount <= 0) return;
+            if (weapon == null || weapon.ItemMasterID != SurvivalHunterEquipment.ShotgunId || weapon.RemainAmount <= 0) return;
             __state = new ShotState { Player = owner, Weapon = weapon, Gauge = weapon.RemainAmount };
         }
 

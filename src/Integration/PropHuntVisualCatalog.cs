@@ -177,7 +177,7 @@ namespace MimesisPowerUps.Integration
         /// <summary>
         /// Each dimension must lie between 0.06 and 4 units.
         /// </summary>
-        internal static bool ValidSize(Vector3 size) { return Finite(size.x) && Finite(size.y) && Finite(size.z) && size.x >= .06f && size.y >= .06f && size.z >= .06f && size.x <= 4f && size.y <= 4f && size.z <= 4f; }
+        internal static bool ValidSize(Vector3 size) { return Finite(size.x) && Finite(size.y) && Finite(size.z) && size.x >= PropHuntHitboxes.MinimumSize && size.y >= PropHuntHitboxes.MinimumSize && size.z >= PropHuntHitboxes.MinimumSize && size.x <= PropHuntHitboxes.MaximumSize && size.y <= PropHuntHitboxes.MaximumSize && size.z <= PropHuntHitboxes.MaximumSize; }
         private static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
     }
 
