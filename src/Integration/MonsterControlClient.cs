@@ -978,7 +978,7 @@ namespace MimesisPowerUps.Integration
                     if (brainEnabled) ReleaseSafely(delegate { InvokeNoArgs(cameraBrain, "ManualUpdate"); });
                 }
                 GamePlayScene gameplay = scene as GamePlayScene;
-                if (presentationApplied && gameplay != null && Hub.Main == (GameMainBase)scene)
+                if (presentationApplied && gameplay != null && Hub.Main == scene)
                 {
                     ReleaseSafely(delegate { gameplay.SwitchToIndoorOrOutdoorRenderables(!gameplay.IsCameraTargetOutdoor()); });
                     ReleaseSafely(delegate { InvokeNoArgs(nativeCuller, "LateUpdate"); });

@@ -85,10 +85,10 @@ namespace MimesisPowerUps.Integration
                 room = controller.VRoom;
                 sessionIsCurrent = currentSession;
                 world = NativeWorld();
-                GameAdapter g = GameAdapter.Instance;
+                GameAdapter adapter = GameAdapter.Instance;
                 // Captured here and compared in ContextValid, so a changed save key invalidates
                 // the lease.
-                saveKey = g == null ? "" : g.SaveKey;
+                saveKey = adapter == null ? "" : adapter.SaveKey;
                 hostId = controller.SteamID.ToString(CultureInfo.InvariantCulture);
                 // The initial room and host camera are compared against the
                 // engine world as well. A terminating or quitting room must not
@@ -229,15 +229,15 @@ namespace MimesisPowerUps.Integration
         {
             try
             {
-                GameAdapter g = GameAdapter.Instance;
+                GameAdapter adapter = GameAdapter.Instance;
                 // Any exception during these reads counts as an invalid context.
                 if (host == null || room == null || world == null || !world.Running || NativeWorld() != world ||
-                    g == null || !g.IsHost || GameAdapter.Read(g, "world") != world || g.SaveKey != saveKey ||
+                    adapter == null || !adapter.IsHost || GameAdapter.Read(adapter, "world") != world || adapter.SaveKey != saveKey ||
                     host.Wasted || host.SteamID.ToString(CultureInfo.InvariantCulture) != hostId ||
                     host.VRoom != room || room.RoomManager != world.VRoomManager ||
                     (sessionIsCurrent != null
                         ? (requireAnchor && !sessionIsCurrent())
-                        : (!host.IsHost || g.LocalPlayerId != hostId)) ||
+                        : (!host.IsHost || adapter.LocalPlayerId != hostId)) ||
                     room.FindActorByObjectID(host.ObjectID) != host)
                     return false;
                 // Clear passes false, so the compensating despawn can still go out after the
