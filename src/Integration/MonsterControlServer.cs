@@ -211,9 +211,9 @@ namespace MimesisPowerUps.Integration
                         new HarmonyMethod(typeof(MonsterControlServer).GetMethod("BeforeOwnedPosition", BindingFlags.Static | BindingFlags.NonPublic)));
                     // PathMoveContext is a nested, possibly non-public type, so it is looked up by
                     // name.
-                    Type path = typeof(MovementController).GetNestedType("PathMoveContext",
+                    Type pathMoveContext = typeof(MovementController).GetNestedType("PathMoveContext",
                         BindingFlags.Public | BindingFlags.NonPublic);
-                    harmony.Patch(AccessTools.Method(path, "OnSimulate"),
+                    harmony.Patch(AccessTools.Method(pathMoveContext, "OnSimulate"),
                         new HarmonyMethod(typeof(MonsterControlServer).GetMethod("BeforeOwnedPathSimulation", BindingFlags.Static | BindingFlags.NonPublic)));
                 }
                 catch

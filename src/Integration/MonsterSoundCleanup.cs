@@ -35,11 +35,11 @@ namespace MimesisPowerUps.Integration
                 var hooks = new List<MethodInfo>();
                 // Index of the last patch attempted. The rollback unpatches 0 through it,
                 // including the one that threw.
-                var next = -1;
+                var lastAttempted = -1;
                 try
                 {
-                    var loop = typeof(ProtoActor).GetNestedType("EffectPlayer", BindingFlags.Public | BindingFlags.NonPublic);
-                    clearLoop = loop == null ? null : AccessTools.DeclaredMethod(loop, "ClearLoopingSoundEffect", Type.EmptyTypes);
+                    var effectPlayerType = typeof(ProtoActor).GetNestedType("EffectPlayer", BindingFlags.Public | BindingFlags.NonPublic);
+                    clearLoop = effectPlayerType == null ? null : AccessTools.DeclaredMethod(effectPlayerType, "ClearLoopingSoundEffect", Type.EmptyTypes);
                     if (clearLoop == null || clearLoop.ReturnType != typeof(void))
                         throw new MissingMethodException("EffectPlayer.ClearLoopingSoundEffect");
                     // Indices 0-2 get the destroy prefix, and the patch loop below relies on this
@@ -59,7 +59,7 @@ namespace MimesisPowerUps.Integration
                         patched.Add(method);
                         hooks.Add(AccessTools.Method(typeof(MonsterSoundCleanup), "AfterSoundRegistered"));
                     }
-                    var loopingMethod = AccessTools.DeclaredMethod(loop, "PlaySoundLooping", new[] { typeof(long), typeof(int) });
+                    var loopingMethod = AccessTools.DeclaredMethod(effectPlayerType, "PlaySoundLooping", new[] { typeof(long), typeof(int) });
                     if (loopingMethod == null || loopingMethod.IsStatic || loopingMethod.ReturnType != typeof(void))
                         throw new MissingMethodException("EffectPlayer.PlaySoundLooping");
                     // Index 7 is a prefix, and its false result skips the looping sound.
@@ -67,7 +67,7 @@ namespace MimesisPowerUps.Integration
                     hooks.Add(AccessTools.Method(typeof(MonsterSoundCleanup), "BeforeLoop"));
                     for (var i = 0; i < patched.Count; i++)
                     {
-                        next = i;
+                        lastAttempted = i;
                         // Only the four registration methods are postfixes, so reordering the
                         // lists above breaks this range.
                         if (i >= 3 && i < 7) harmony.Patch(patched[i], postfix: new HarmonyMethod(hooks[i]));
@@ -84,7 +84,7 @@ namespace MimesisPowerUps.Integration
                 {
                     // Unpatch failures are swallowed so that the original exception is the one
                     // rethrown.
-                    for (var i = 0; i <= next; i++) { try { harmony.Unpatch(patched[i], hooks[i]); } catch {} }
+                    for (var i = 0; i <= lastAttempted; i++) { try { harmony.Unpatch(patched[i], hooks[i]); } catch {} }
                     clearLoop = null;
                     throw;
                 }
@@ -132,8 +132,8 @@ namespace MimesisPowerUps.Integration
             Release(delegate { actor.StopHummingSound(); });
             Release(delegate
             {
-                var loop = GameAdapter.Read(actor, "effectPlayer");
-                if (loop != null) clearLoop.Invoke(loop, null);
+                var effectPlayer = GameAdapter.Read(actor, "effectPlayer");
+                if (effectPlayer != null) clearLoop.Invoke(effectPlayer, null);
             });
         }
 
