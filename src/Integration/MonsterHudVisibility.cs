@@ -63,29 +63,29 @@ internal static partial class MonsterHudVisibility {
             if (current == null) return;
             scene = current;
         var desired = new HashSet<CanvasGroup>();
-        var groupComponents = new HashSet<Component>();
+        var roots = new HashSet<Component>();
         var desiredGraphics = new HashSet<Graphic>();
         var desiredRenderers = new HashSet<CanvasRenderer>();
         foreach (var field in GameplayFields) {
-            var group = KnownGameplayRoot(current, field);
+            var root = KnownGameplayRoot(current, field);
             // Two field names can resolve to the same component, and its subtree is processed only
             // once per pass.
-            if (group == null || !groupComponents.Add(group)) continue;
-            var groupRoot = group.GetComponent<CanvasGroup>();
-            if (groupRoot == null) {
+            if (root == null || !roots.Add(root)) continue;
+            var rootGroup = root.GetComponent<CanvasGroup>();
+            if (rootGroup == null) {
                 // Groups added here are tracked so Dispose can remove them later.
-                groupRoot = group.gameObject.AddComponent<CanvasGroup>();
-                ownedGroups.Add(groupRoot);
+                rootGroup = root.gameObject.AddComponent<CanvasGroup>();
+                ownedGroups.Add(rootGroup);
             }
-            Hide(groupRoot, desired);
+            Hide(rootGroup, desired);
             // Groups that ignore parent groups are unaffected by the root's zero alpha, so each is
             // hidden on its own.
-            var childGroups = group.GetComponentsInChildren<CanvasGroup>(true);
+            var childGroups = root.GetComponentsInChildren<CanvasGroup>(true);
             foreach (var child in childGroups) {
-                if (child != null && child != groupRoot && child.ignoreParentGroups)
+                if (child != null && child != rootGroup && child.ignoreParentGroups)
                     Hide(child, desired);
             }
-            var subtreeGraphics = group.GetComponentsInChildren<Graphic>(true);
+            var subtreeGraphics = root.GetComponentsInChildren<Graphic>(true);
             foreach (var graphic in subtreeGraphics) {
                 if (graphic == null || !desiredGraphics.Add(graphic)) continue;
                 GraphicLease graphicLease;
@@ -95,7 +95,7 @@ internal static partial class MonsterHudVisibility {
                 } else if (graphic.enabled) graphicLease.Enabled = true;
                 if (graphic.enabled) graphic.enabled = false;
             }
-            var subtreeRenderers = group.GetComponentsInChildren<CanvasRenderer>(true);
+            var subtreeRenderers = root.GetComponentsInChildren<CanvasRenderer>(true);
             foreach (var graphicRenderer in subtreeRenderers) {
                 if (graphicRenderer == null || !desiredRenderers.Add(graphicRenderer)) continue;
                 RendererLease rendererLease;

@@ -196,25 +196,25 @@ public sealed class MonsterPreviewRenderer : IDisposable {
         clone.transform.localPosition = source.localPosition;
         clone.transform.localRotation = source.localRotation;
         clone.transform.localScale = source.localScale;
-        Mesh mesh = null; Renderer material = null;
+        Mesh mesh = null; Renderer renderer = null;
         var skinned = source.GetComponent<SkinnedMeshRenderer>();
-        var filtered = source.GetComponent<MeshRenderer>();
+        var meshRenderer = source.GetComponent<MeshRenderer>();
         if (skinned != null && skinned.enabled && skinned.sharedMesh != null) {
             // Bake the current native pose once; no runtime/particle/audio component is carried over.
             var pose = new Mesh { hideFlags = HideFlags.HideAndDontSave };
             baked.Add(pose);
             skinned.BakeMesh(pose, false);
-            mesh = pose; material = skinned;
-        } else if (filtered != null && filtered.enabled) {
-            var source_mesh = source.GetComponent<MeshFilter>();
-            if (source_mesh != null) { mesh = source_mesh.sharedMesh; material = filtered; }
+            mesh = pose; renderer = skinned;
+        } else if (meshRenderer != null && meshRenderer.enabled) {
+            var filter = source.GetComponent<MeshFilter>();
+            if (filter != null) { mesh = filter.sharedMesh; renderer = meshRenderer; }
         }
         // Nodes without a usable mesh are still cloned, so their children keep the prefab's
         // transforms.
-        if (mesh != null && mesh.vertexCount > 0 && material != null) {
+        if (mesh != null && mesh.vertexCount > 0 && renderer != null) {
             clone.AddComponent<MeshFilter>().sharedMesh = mesh;
             // Materials are shared with the prefab, not copied.
-            var output = clone.AddComponent<MeshRenderer>(); output.sharedMaterials = material.sharedMaterials;
+            var output = clone.AddComponent<MeshRenderer>(); output.sharedMaterials = renderer.sharedMaterials;
             output.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             output.receiveShadows = false;
             output.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;

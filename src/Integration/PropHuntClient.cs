@@ -36,11 +36,11 @@ namespace MimesisPowerUps.Integration
 
             internal void Restore(Renderer renderer)
             {
-                bool wasVisible;
-                if (!this.Hidden.TryGetValue(renderer, out wasVisible)) return;
+                bool wasForcedOff;
+                if (!this.Hidden.TryGetValue(renderer, out wasForcedOff)) return;
                 // Writes back only while the renderer is still forced off, so one that something
                 // else turned back on stays on.
-                if (renderer != null && renderer.forceRenderingOff) renderer.forceRenderingOff = wasVisible;
+                if (renderer != null && renderer.forceRenderingOff) renderer.forceRenderingOff = wasForcedOff;
                 this.Hidden.Remove(renderer);
             }
 
