@@ -1227,15 +1227,15 @@ namespace MimesisPowerUps.Integration {
             Call(room, "RemoveActor", actor.ObjectID);
             if (room.FindActorByObjectID(actor.ObjectID) == actor) throw new InvalidOperationException("Suppression du pion en attente.");
         }
-        private static readonly BindingFlags Private = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private static readonly BindingFlags InstanceMembers = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         private static object Call(object target, string name, params object[] arguments) { MethodInfo method = AccessTools.Method(target.GetType(), name); if (method == null) throw new MissingMethodException(target.GetType().Name, name); return method.Invoke(target, arguments); }
         private static void Write(object target, string name, object value) {
             for (Type type = target.GetType(); type != null; type = type.BaseType) {
                 // Walks base types, and a property with any setter wins over a field of the same
                 // name.
-                PropertyInfo property = type.GetProperty(name, Private | BindingFlags.Public);
+                PropertyInfo property = type.GetProperty(name, InstanceMembers | BindingFlags.Public);
                 if (property != null && property.GetSetMethod(true) != null) { property.SetValue(target, value, null); return; }
-                FieldInfo field = type.GetField(name, Private | BindingFlags.Public);
+                FieldInfo field = type.GetField(name, InstanceMembers | BindingFlags.Public);
                 if (field != null) { field.SetValue(target, value); return; }
             }
             throw new MissingMemberException(target.GetType().Name, name);

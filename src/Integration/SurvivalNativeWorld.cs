@@ -25,7 +25,7 @@ namespace MimesisPowerUps.Integration
         /// survival room for as long as it exists.
         /// </summary>
         private static readonly ConditionalWeakTable<DungeonRoom,object> survivalRooms=new ConditionalWeakTable<DungeonRoom,object>();
-        private static readonly BindingFlags Private=BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic;
+        private static readonly BindingFlags InstanceMembers=BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic;
         private readonly object gate=new object();
         private readonly System.Random random=new System.Random();
         private readonly HashSet<string> survivors=new HashSet<string>(StringComparer.Ordinal);
@@ -138,7 +138,7 @@ namespace MimesisPowerUps.Integration
                 Hook(harmony,typeof(VCreature),"CanAction","BeforePlayerAction");
                 Hook(harmony,typeof(StatManager),"ApplyDamage","BeforeDamage");
                 Hook(harmony,typeof(StatManager),"OnDamaged","BeforeDamage");
-                foreach(MethodInfo method in typeof(VActor).GetMethods(Private))
+                foreach(MethodInfo method in typeof(VActor).GetMethods(InstanceMembers))
                     if(method.Name=="IsValidTarget"&&method.GetParameters().Length==2) harmony.Patch(method,new HarmonyMethod(typeof(SurvivalNativeWorld),"BeforeCombatTarget"));
                 Hook(harmony,typeof(MaintenanceRoom),"SaveGameData","BeforeSave");
                 Hook(harmony,typeof(VWorld),"SendGameEventLogs","BeforeReports");
@@ -879,7 +879,7 @@ namespace MimesisPowerUps.Integration
             {
                 ReluProtocol.RoomInfo readyRoom=manager.GetReadyRoomInfo();
                 VWaitingRoom currentRoom=readyRoom==null?null:manager.GetRoom(readyRoom.roomUID) as VWaitingRoom;
-                // Step one: wait for a usable train. InitWaitingRoom is requested again every 5 s
+                // First, wait for a usable train. InitWaitingRoom is requested again every 5 s
                 // until it appears.
                 if(currentRoom==null||currentRoom.IsSessionEnding)
                 {
@@ -905,19 +905,19 @@ namespace MimesisPowerUps.Integration
             VWaitingRoom returned=host==null?null:host.VRoom as VWaitingRoom;
             if(returned==null||returned.IsSessionEnding) return;
             QueueOn(returned.GetCommandExecutor(),()=>{
-                ReadPlayers(returned); HashSet<ulong> loaded=GameAdapter.Read(returned,"_levelLoadCompleteActorIDs") as HashSet<ulong>; bool all=true;
+                ReadPlayers(returned); HashSet<ulong> loaded=GameAdapter.Read(returned,"_levelLoadCompleteActorIDs") as HashSet<ulong>; bool allRestored=true;
                 returned.IterateAllPlayer(player=>{
                     if(player==null||player.SteamID==0||disconnected.Contains(Id(player))) return;
-                    if(loaded==null||!loaded.Contains(player.SteamID)) { all=false; return; }
+                    if(loaded==null||!loaded.Contains(player.SteamID)) { allRestored=false; return; }
                     string id=Id(player); PlayerBackup backup;
                     // Each player's backup is restored once, and only after that player finished
                     // loading the train.
                     if(playersBefore.TryGetValue(id,out backup)&&!restoredPlayers.Contains(id)) { backup.Restore(player); restoredPlayers.Add(id); }
                 });
-                foreach(string id in participants) if(!disconnected.Contains(id)&&!restoredPlayers.Contains(id)) all=false;
+                foreach(string id in participants) if(!disconnected.Contains(id)&&!restoredPlayers.Contains(id)) allRestored=false;
                 // The mode ends only when every connected participant has been restored and the
                 // arena is gone.
-                if(all&&arenaGone) FinishIdle("Retour au train terminé. Partie normale restaurée.");
+                if(allRestored&&arenaGone) FinishIdle("Retour au train terminé. Partie normale restaurée.");
             });
         }
         private void ReadPlayers(IVroom room)
@@ -1150,11 +1150,11 @@ namespace MimesisPowerUps.Integration
             lock(local.gate)
             {
                 if(victim.VRoom!=local.arena||attacker.VRoom!=local.arena||!local.view.Active||!local.playing||local.view.Returning) return false;
-                string a=Id(attacker),v=Id(victim);
+                string attackerId=Id(attacker),victimId=Id(victim);
                 // Only a live hunter can hurt a live survivor, only during play, and only through
                 // an authorized shot.
-                return local.participants.Contains(a)&&local.participants.Contains(v)&&!local.eliminated.Contains(a)&&!local.eliminated.Contains(v)&&
-                    !local.disconnected.Contains(a)&&!local.disconnected.Contains(v)&&local.hunters.Contains(a)&&local.survivors.Contains(v)&&
+                return local.participants.Contains(attackerId)&&local.participants.Contains(victimId)&&!local.eliminated.Contains(attackerId)&&!local.eliminated.Contains(victimId)&&
+                    !local.disconnected.Contains(attackerId)&&!local.disconnected.Contains(victimId)&&local.hunters.Contains(attackerId)&&local.survivors.Contains(victimId)&&
                     PropHuntShotDamage.IsAuthorized(__0);
             }
         }
@@ -1296,7 +1296,7 @@ namespace MimesisPowerUps.Integration
         private static GameSessionInfo CloneSession(GameSessionInfo source)
         {
             GameSessionInfo result=new GameSessionInfo();
-            foreach(FieldInfo field in typeof(GameSessionInfo).GetFields(Private))
+            foreach(FieldInfo field in typeof(GameSessionInfo).GetFields(InstanceMembers))
                 if(!field.IsStatic&&field.FieldType!=typeof(PlayReportManager)&&field.FieldType!=typeof(DeathWitnessManager)) field.SetValue(result,CopyValue(field.GetValue(source)));
             return result;
         }
@@ -1305,7 +1305,7 @@ namespace MimesisPowerUps.Integration
             if(value==null) return null;
             Type type=value.GetType(); if(value is PlayerTransitionData||value is DrainLootingObjectInfo)
             { object copy=typeof(object).GetMethod("MemberwiseClone",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(value,null);
-              foreach(FieldInfo field in type.GetFields(Private)) if(!field.IsStatic) field.SetValue(copy,CopyValue(field.GetValue(value))); return copy; }
+              foreach(FieldInfo field in type.GetFields(InstanceMembers)) if(!field.IsStatic) field.SetValue(copy,CopyValue(field.GetValue(value))); return copy; }
             if(type.IsValueType||type==typeof(string)) return value;
             ItemElement item=value as ItemElement; if(item!=null) return item.Clone();
             PosWithRot position=value as PosWithRot; if(position!=null) return position.Clone();
@@ -1314,7 +1314,7 @@ namespace MimesisPowerUps.Integration
             // and values copied recursively.
             if(dictionary!=null) { IDictionary copy=(IDictionary)Activator.CreateInstance(type); foreach(DictionaryEntry pair in dictionary) copy.Add(CopyValue(pair.Key),CopyValue(pair.Value)); return copy; }
             IList list=value as IList;
-            if(list!=null) { IList copy=(IList)Activator.CreateInstance(type); foreach(object item2 in list) copy.Add(CopyValue(item2)); return copy; }
+            if(list!=null) { IList copy=(IList)Activator.CreateInstance(type); foreach(object element in list) copy.Add(CopyValue(element)); return copy; }
             throw new InvalidOperationException("Donnée de session non clonable : "+type.FullName);
         }
         private static void RemoveNow(IVroom room,VActor actor)
@@ -1338,9 +1338,9 @@ namespace MimesisPowerUps.Integration
             {
                 // Base types are searched one at a time, from the most derived up. At each level a
                 // property with any setter is preferred over a field.
-                PropertyInfo property=type.GetProperty(name,Private|BindingFlags.DeclaredOnly);
+                PropertyInfo property=type.GetProperty(name,InstanceMembers|BindingFlags.DeclaredOnly);
                 if(property!=null&&property.GetSetMethod(true)!=null) { property.SetValue(target,value,null); return; }
-                FieldInfo field=type.GetField(name,Private|BindingFlags.DeclaredOnly);
+                FieldInfo field=type.GetField(name,InstanceMembers|BindingFlags.DeclaredOnly);
                 if(field!=null) { field.SetValue(target,value); return; }
             }
             throw new MissingMemberException(target.GetType().Name,name);
