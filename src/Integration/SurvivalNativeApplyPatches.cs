@@ -76,11 +76,11 @@ namespace MimesisPowerUps.Integration
                     int slot;
                     if (inventory.HandleAddItem(weapon, out slot, true) != ReluProtocol.Enum.MsgErrorCode.Success)
                         throw new InvalidOperationException("Impossible d'équiper l'arme native.");
-                    var active = AccessTools.Method(typeof(InventoryController),
+                    var changeActiveSlot = AccessTools.Method(typeof(InventoryController),
                         "ApplyChangeActiveInvenSlot");
                     // ApplyChangeActiveInvenSlot is reached through reflection and returns a boxed
                     // MsgErrorCode. A missing method or a changed return type fails here.
-                    if ((ReluProtocol.Enum.MsgErrorCode)active.Invoke(inventory, new object[]
+                    if ((ReluProtocol.Enum.MsgErrorCode)changeActiveSlot.Invoke(inventory, new object[]
                     { slot, true, 0 })
                         != ReluProtocol.Enum.MsgErrorCode.Success)
                         throw new InvalidOperationException("Impossible de prendre l'arme en main.");
@@ -123,9 +123,9 @@ namespace MimesisPowerUps.Integration
             leasedItems.RemoveWhere(item => item != weapon && !held.Contains(item));
             // Any shell stack with a count above zero is enough. A new one is added only when none
             // remain, so the reserve never grows beyond one refill.
-            foreach (KeyValuePair<int, ItemElement> held_item in player.InventoryControlUnit.GetAllItemElements())
-                if (held_item.Value is ConsumableItemElement && held_item.Value.ItemMasterID == ShellId
-                    && ((ConsumableItemElement)held_item.Value).RemainCount > 0) return;
+            foreach (KeyValuePair<int, ItemElement> heldItem in player.InventoryControlUnit.GetAllItemElements())
+                if (heldItem.Value is ConsumableItemElement && heldItem.Value.ItemMasterID == ShellId
+                    && ((ConsumableItemElement)heldItem.Value).RemainCount > 0) return;
             // Saves and restores the previous value because Prepare calls this with adding already
             // true. Resetting it to false here would end Prepare's bypass early.
             bool previous = adding; adding = true;
@@ -155,8 +155,8 @@ namespace MimesisPowerUps.Integration
         }
         static ExcelDataManager GameData()
         {
-            var m = GameAdapter.Read(Hub.s, "dataman") as DataManager;
-            return m != null ? m.ExcelDataManager : null;
+            var data = GameAdapter.Read(Hub.s, "dataman") as DataManager;
+            return data != null ? data.ExcelDataManager : null;
         }
         static SurvivalHunterEquipment Owner(InventoryController inventory)
         {
