@@ -106,8 +106,8 @@ namespace MimesisPowerUps.Integration
         internal static Vector3 Direction(float yaw, float pitch)
         {
             if (!Angle(yaw) || !Angle(pitch)) return default(Vector3);
-            var y = yaw * Math.PI / 180d; var p = pitch * Math.PI / 180d; var horizontal = Math.Cos(p);
-            return new Vector3((float)(Math.Sin(y) * horizontal), (float)(-Math.Sin(p)), (float)(Math.Cos(y) * horizontal));
+            var yawRad = yaw * Math.PI / 180d; var pitchRad = pitch * Math.PI / 180d; var horizontal = Math.Cos(pitchRad);
+            return new Vector3((float)(Math.Sin(yawRad) * horizontal), (float)(-Math.Sin(pitchRad)), (float)(Math.Cos(yawRad) * horizontal));
         }
 
         /// <summary>
