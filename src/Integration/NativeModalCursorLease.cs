@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace MimesisPowerUps.Integration
 {
-    /// <summary>Game.PlayMode checks modal readiness and focused cursor ownership every frame.</summary>
+    /// <summary>GameAdapter.Update checks modal readiness and focused cursor ownership every frame.</summary>
     internal sealed class NativeModalCursorLease
     {
         /// <summary>
@@ -22,7 +22,7 @@ namespace MimesisPowerUps.Integration
         private CursorLockMode beforeRelease;
         private bool visibleBeforeRelease;
 
-        /// <summary>Runs immediately after Game.PlayMode executes and decides who, if anyone, owns the cursor.
+        /// <summary>Runs just before the game's InputManager.SetCapturing executes and decides who, if anyone, owns the cursor.
         /// A native capture after an external release becomes authoritative and is never pulse-restored here.</summary>
         internal void ObserveNativeCapture(bool captured, object currentScene, CursorLockMode before, bool shown)
         {
