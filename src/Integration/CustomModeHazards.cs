@@ -143,18 +143,18 @@ namespace MimesisPowerUps.Integration
             // Instant kills and abnormal statuses are always treated as hostile here.
             bool harmful = __0 is GameActionInstantKill || __0 is GameActionAddAbnormal;
             var statChange = __0 as GameActionChangeMutableStat;
-            // A fixed change passes its single Value as both bounds.
-            if (statChange != null) harmful = harmful || IsHarmfulStat(statChange.StatType, statChange.Value, statChange.Value);
+            // A fixed change passes its single Value as the lower bound.
+            if (statChange != null) harmful = harmful || IsHarmfulStat(statChange.StatType, statChange.Value);
             var randomStatChange = __0 as GameActionChangeMutableStatRandom;
             // For Hp and MaxHp, any range that can go negative counts as hostile. For example,
             // -3..5 is blocked but 0..5 is allowed.
-            if (randomStatChange != null) harmful = harmful || IsHarmfulStat(randomStatChange.StatType, randomStatChange.MinValue, randomStatChange.MaxValue);
+            if (randomStatChange != null) harmful = harmful || IsHarmfulStat(randomStatChange.StatType, randomStatChange.MinValue);
             if (!harmful) return true;
             // Report the action as handled while skipping just this hostile effect.
             __result = true;
             return false;
         }
-        private static bool IsHarmfulStat(MutableStatType type, long min, long max)
+        private static bool IsHarmfulStat(MutableStatType type, long min)
         {
             return (type == MutableStatType.Hp || type == MutableStatType.MaxHp) && min < 0;
         }
